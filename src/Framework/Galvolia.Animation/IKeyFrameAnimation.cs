@@ -1,0 +1,6 @@
+namespace Galvolia.Animation;
+
+public interface IKeyFrameAnimation
+{
+    object? Interpolate(MediaTime time);
+}

@@ -1,0 +1,127 @@
+// Stand-in for the renderer: the render tree's node types. No GPU; see RenderNodeRenderer for how
+// a tree is evaluated into fragments.
+namespace Galvolia.Graphics.Rendering;
+
+/// <summary>
+/// A node of the render tree. The renderer hands each node the fragments its children published and
+/// the node publishes its own through <see cref="Process"/>.
+/// </summary>
+public abstract class RenderNode : IDisposable
+{
+    private bool _changed = true;
+
+    public bool IsDisposed { get; private set; }
+
+    // New nodes start changed, so a consumer that checks this draws them at least once.
+    public virtual bool HasChanges => _changed;
+
+    public void MarkChanged() => _changed = true;
+
+    // Called by whoever consumed the tree (e.g. a preview that re-rasterizes only on change).
+    public virtual void AcceptChanges() => _changed = false;
+
+    public abstract void Process(RenderNodeContext context);
+
+    /// <summary>
+    /// Bounds of what this node outputs over an input with the given bounds, when that differs from
+    /// the input's own; consulted for effect and shader-graph fragments. Null keeps the input's.
+    /// </summary>
+    public virtual Rect? MeasureBounds(Rect inputBounds) => null;
+
+    public void Dispose()
+    {
+        if (IsDisposed)
+            return;
+
+        IsDisposed = true;
+        OnDispose();
+        GC.SuppressFinalize(this);
+    }
+
+    protected virtual void OnDispose()
+    {
+    }
+}
+
+/// <summary>
+/// A node with child nodes it owns: disposing the container disposes them.
+/// </summary>
+public class ContainerRenderNode : RenderNode
+{
+    private readonly List<RenderNode> _children = [];
+
+    public IReadOnlyList<RenderNode> Children => _children;
+
+    public override bool HasChanges => base.HasChanges || _children.Any(c => c.HasChanges);
+
+    public void AddChild(RenderNode child)
+    {
+        ArgumentNullException.ThrowIfNull(child);
+        _children.Add(child);
+        MarkChanged();
+    }
+
+    // Detaches without disposing; the caller decides what happens to the removed nodes.
+    public void RemoveRange(int index, int count)
+    {
+        _children.RemoveRange(index, count);
+        MarkChanged();
+    }
+
+    public override void AcceptChanges()
+    {
+        base.AcceptChanges();
+        foreach (RenderNode child in _children)
+            child.AcceptChanges();
+    }
+
+    // By default the children's fragments pass through unchanged.
+    public override void Process(RenderNodeContext context)
+    {
+        foreach (RenderFragmentHandle input in context.Inputs)
+            context.Publish(input);
+    }
+
+    protected override void OnDispose()
+    {
+        foreach (RenderNode child in _children)
+            child.Dispose();
+        _children.Clear();
+    }
+}
+
+/// <summary>
+/// Shows a picture owned elsewhere (another node's output) as its single child. Disposing this node
+/// leaves the picture alone.
+/// </summary>
+public class ReferencesChildRenderNode : ContainerRenderNode
+{
+    public ReferencesChildRenderNode(RenderNode child) => AddChild(child);
+
+    public RenderNode Child => Children[0];
+
+    /// <summary>
+    /// Points at <paramref name="child"/>; true when it is a different picture or the same one has
+    /// changed inside, so callers can pass the current child to pick up inner changes.
+    /// </summary>
+    public bool Update(RenderNode child)
+    {
+        ArgumentNullException.ThrowIfNull(child);
+        bool changed = !ReferenceEquals(Child, child) || child.HasChanges;
+        if (!ReferenceEquals(Child, child))
+        {
+            RemoveRange(0, 1);
+            AddChild(child);
+        }
+
+        if (changed)
+            MarkChanged();
+        return changed;
+    }
+
+    protected override void OnDispose()
+    {
+        // Not ours to dispose.
+        RemoveRange(0, Children.Count);
+    }
+}
