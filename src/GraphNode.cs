@@ -1,10 +1,13 @@
 using System.Collections.Specialized;
 using System.ComponentModel.DataAnnotations;
+using System.Text.Json;
+using System.Text.Json.Nodes;
 using Galvolia.Collections;
 using Galvolia.Composition;
 using Galvolia.Engine;
 using Galvolia.Extensibility;
 using Galvolia.NodeGraph.Composition;
+using Galvolia.Serialization;
 
 namespace Galvolia.NodeGraph;
 
@@ -95,6 +98,57 @@ public abstract class GraphNode : EngineObject
         => Add(Named(new NodeMonitor<string> { ContentKind = NodeMonitorContentKind.Text }, name, display));
 
     protected void UseMultilineEditor(INodeMember member) => _multiline.Add(member);
+
+    /// <summary>
+    /// Saves each member's type and name, and the value of each member that holds one.
+    /// </summary>
+    public override void Serialize(ICoreSerializationContext context)
+    {
+        base.Serialize(context);
+        context.SetValue(nameof(Position), new JsonArray(Position.Value.X, Position.Value.Y));
+        var items = new JsonArray();
+        foreach (INodeMember member in Items)
+        {
+            var entry = new JsonObject { ["$type"] = CoreSerializer.TypeName(member.GetType()), ["Name"] = member.Name.Value };
+            if (member is not (IOutputPort or INodeMonitor) && member.Property.GetValue() is { } value)
+                entry["Value"] = JsonSerializer.SerializeToNode(value, member.AssociatedType, CoreSerializer.Options);
+            items.Add(entry);
+        }
+
+        context.SetValue(nameof(Items), items);
+    }
+
+    /// <summary>
+    /// Recreates the members saved by a node whose members are all added at run time (the group
+    /// boundary nodes), before their values are restored.
+    /// </summary>
+    private protected void RestoreItems(ICoreSerializationContext context)
+    {
+        Items.RemoveRange(0, Items.Count);
+        foreach (JsonObject entry in context.GetValue<JsonArray>(nameof(Items))?.OfType<JsonObject>() ?? [])
+        {
+            if (CoreSerializer.DeserializeFromJsonObject(entry, typeof(INodeMember)) is INodeMember member
+                && entry["Name"]?.GetValue<string>() is { } name)
+                Items.Add(Named(member, name, null));
+        }
+    }
+
+    /// <summary>
+    /// Restores the saved values into the members of the same name.
+    /// </summary>
+    public override void Deserialize(ICoreSerializationContext context)
+    {
+        base.Deserialize(context);
+        if (context.GetValue<JsonArray>(nameof(Position)) is [{ } x, { } y])
+            Position.Value = (x.GetValue<double>(), y.GetValue<double>());
+
+        foreach (JsonObject entry in context.GetValue<JsonArray>(nameof(Items))?.OfType<JsonObject>() ?? [])
+        {
+            string? name = entry["Name"]?.GetValue<string>();
+            if (entry["Value"] is { } value && Items.FirstOrDefault(m => m.Name.Value == name) is { } member)
+                member.Property.SetValue(value.Deserialize(member.AssociatedType, CoreSerializer.Options));
+        }
+    }
 
     /// <summary>
     /// Holds one item value per member, at the member's index.

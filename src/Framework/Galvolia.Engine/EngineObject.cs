@@ -13,6 +13,11 @@ public abstract class EngineObject : Hierarchical, ICoreObject
 
     public abstract Resource ToResource(CompositionContext context);
 
+    public virtual void Serialize(ICoreSerializationContext context)
+    {
+        context.SetValue(nameof(Name), Name.Value);
+    }
+
     public virtual void Deserialize(ICoreSerializationContext context)
     {
         if (context.GetValue<string>(nameof(Name)) is { } name)

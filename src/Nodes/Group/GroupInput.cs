@@ -2,6 +2,7 @@ using System.Collections.Specialized;
 using System.Diagnostics.CodeAnalysis;
 using Galvolia.Composition;
 using Galvolia.Engine;
+using Galvolia.Serialization;
 using Galvolia.NodeGraph.Composition;
 
 namespace Galvolia.NodeGraph.Nodes.Group;
@@ -36,6 +37,12 @@ public class GroupInput : GraphNode, IDynamicPortNode
         Items.Add(member);
         connection = group.Connect(member, port);
         return true;
+    }
+
+    public override void Deserialize(ICoreSerializationContext context)
+    {
+        RestoreItems(context);
+        base.Deserialize(context);
     }
 
     public override Resource ToResource(CompositionContext context)

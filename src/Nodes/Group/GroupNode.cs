@@ -1,6 +1,8 @@
+using System.Text.Json.Nodes;
 using Galvolia.Composition;
 using Galvolia.Engine;
 using Galvolia.NodeGraph.Composition;
+using Galvolia.Serialization;
 
 namespace Galvolia.NodeGraph.Nodes.Group;
 
@@ -73,6 +75,58 @@ public class GroupNode : GraphNode
             ? (node, connection.Output)
             : null;
     }
+
+    /// <summary>
+    /// Saves the inner nodes and their connections (by node and item index) with the node's own values.
+    /// </summary>
+    public override void Serialize(ICoreSerializationContext context)
+    {
+        base.Serialize(context);
+        GraphGroup group = Group.Value;
+        var connections = new JsonArray();
+        foreach (Connection connection in group.Connections)
+            connections.Add(new JsonArray(Locate(group, connection.Output), Locate(group, connection.Input)));
+
+        context.SetValue(nameof(Group), new JsonObject
+        {
+            ["Nodes"] = new JsonArray([.. group.Nodes.Select(node => CoreSerializer.SerializeToJsonObject(node))]),
+            ["Connections"] = connections,
+        });
+    }
+
+    private static JsonArray Locate(GraphGroup group, INodeMember port)
+    {
+        var node = (GraphNode)port.HierarchicalParent!;
+        return new JsonArray(group.Nodes.IndexOf(node), node.Items.IndexOf(port));
+    }
+
+    public override void Deserialize(ICoreSerializationContext context)
+    {
+        if (context.GetValue<JsonObject>(nameof(Group)) is { } saved)
+        {
+            GraphGroup group = Group.Value;
+            group.Nodes.RemoveRange(0, group.Nodes.Count);
+            foreach (JsonObject json in saved["Nodes"]?.AsArray().OfType<JsonObject>() ?? [])
+            {
+                if (CoreSerializer.DeserializeFromJsonObject(json, typeof(GraphNode)) is GraphNode node)
+                    group.Nodes.Add(node);
+            }
+
+            foreach (JsonArray link in saved["Connections"]?.AsArray().OfType<JsonArray>() ?? [])
+            {
+                if (Find(group, link[0]) is IOutputPort output && Find(group, link[1]) is INodePort input)
+                    group.Connect(output, input);
+            }
+        }
+
+        base.Deserialize(context);
+    }
+
+    private static INodeMember? Find(GraphGroup group, JsonNode? location)
+        => location is JsonArray array && array is [{ } node, { } item]
+           && group.Nodes.ElementAtOrDefault(node.GetValue<int>()) is { } found
+            ? found.Items.ElementAtOrDefault(item.GetValue<int>())
+            : null;
 
     public override Resource ToResource(CompositionContext context)
     {

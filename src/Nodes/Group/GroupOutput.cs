@@ -2,6 +2,7 @@ using System.Collections.Specialized;
 using System.Diagnostics.CodeAnalysis;
 using Galvolia.Composition;
 using Galvolia.Engine;
+using Galvolia.Serialization;
 
 namespace Galvolia.NodeGraph.Nodes.Group;
 
@@ -35,6 +36,12 @@ public class GroupOutput : GraphNode, IDynamicPortNode
         Items.Add(member);
         connection = group.Connect(output, member);
         return true;
+    }
+
+    public override void Deserialize(ICoreSerializationContext context)
+    {
+        RestoreItems(context);
+        base.Deserialize(context);
     }
 
     public override Resource ToResource(CompositionContext context)
