@@ -25,4 +25,16 @@ public static class NodePortDisplays
     public static DisplayAttribute Width { get; } = new() { Name = "Width" };
     public static DisplayAttribute X { get; } = new() { Name = "X" };
     public static DisplayAttribute Y { get; } = new() { Name = "Y" };
+
+    // The value, matrix, switch and expression nodes.
+    public static DisplayAttribute Arguments { get; } = new() { Name = "Arguments" };
+    public static DisplayAttribute Condition { get; } = new() { Name = "Condition" };
+    public static DisplayAttribute Expression { get; } = new() { Name = "Expression" };
+    public static DisplayAttribute False { get; } = new() { Name = "If false" };
+    public static DisplayAttribute Point { get; } = new() { Name = "Point" };
+    public static DisplayAttribute Rotation { get; } = new() { Name = "Rotation" };
+    public static DisplayAttribute RotationX { get; } = new() { Name = "Rotation X" };
+    public static DisplayAttribute RotationY { get; } = new() { Name = "Rotation Y" };
+    public static DisplayAttribute RotationZ { get; } = new() { Name = "Rotation Z" };
+    public static DisplayAttribute True { get; } = new() { Name = "If true" };
 }

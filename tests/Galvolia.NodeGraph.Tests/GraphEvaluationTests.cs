@@ -40,14 +40,21 @@ public class GraphEvaluationTests
         var size = graph.Add(new SizeNode());
         var rect = graph.Add(new RectNode());
         var sizeFromSize = graph.Add(new SizeNode());
+        var randomInt = graph.Add(new RandomInt32Node());
         rect.Position.Property!.SetValue(new Point(1, 2));
+        randomInt.Minimum.Property!.SetValue(4);
+        randomInt.Maximum.Property!.SetValue(4);
         Connection matching = graph.Connect(random.Value, size.Width);
+        Connection converting = graph.Connect(randomInt.Value, size.Height);
         Connection failing = graph.Connect(size.Value, sizeFromSize.Width);
         sizeFromSize.Width.Property!.SetValue(7f);
 
         graph.Evaluate();
 
         Assert.Equal(ConnectionStatus.Success, matching.Status);
+        // An int reaching a float input passes converted.
+        Assert.Equal(ConnectionStatus.Convert, converting.Status);
+        Assert.Equal(4f, graph.Resource<SizeNode.Resource>(size).Height);
         Assert.Equal(ConnectionStatus.Error, failing.Status);
         // The failed input keeps what it held before: here the default it started with.
         Assert.Equal(0f, graph.Resource<SizeNode.Resource>(sizeFromSize).Width);
