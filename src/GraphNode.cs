@@ -100,7 +100,7 @@ public abstract class GraphNode : EngineObject
     protected void UseMultilineEditor(INodeMember member) => _multiline.Add(member);
 
     /// <summary>
-    /// Saves each member's type and name, and the value of each member that holds one.
+    /// Saves each member's type and name, and the value of each input or property that holds data.
     /// </summary>
     public override void Serialize(ICoreSerializationContext context)
     {
@@ -110,13 +110,16 @@ public abstract class GraphNode : EngineObject
         foreach (INodeMember member in Items)
         {
             var entry = new JsonObject { ["$type"] = CoreSerializer.TypeName(member.GetType()), ["Name"] = member.Name.Value };
-            if (member is not (IOutputPort or INodeMonitor) && member.Property.GetValue() is { } value)
+            // Only plain data is saved; objects (pictures, media) come back from the host or the graph.
+            if (member is not (IOutputPort or INodeMonitor) && IsPlainData(member.AssociatedType) && member.Property.GetValue() is { } value)
                 entry["Value"] = JsonSerializer.SerializeToNode(value, member.AssociatedType, CoreSerializer.Options);
             items.Add(entry);
         }
 
         context.SetValue(nameof(Items), items);
     }
+
+    private static bool IsPlainData(Type type) => type.IsValueType || type == typeof(string);
 
     /// <summary>
     /// Recreates the members saved by a node whose members are all added at run time (the group

@@ -1,4 +1,5 @@
 using Galvolia.Composition;
+using Galvolia.Graphics.Rendering;
 
 namespace Galvolia.NodeGraph.Composition;
 
@@ -11,6 +12,7 @@ public sealed class GraphSnapshot : IDisposable
     private Dictionary<GraphNode, GraphNode.Resource> _resources = new(ReferenceEqualityComparer.Instance);
     private readonly Dictionary<GraphNode, int> _slotIndices = new(ReferenceEqualityComparer.Instance);
     private readonly Dictionary<(int Slot, int Item), ConnectionSnapshot> _inputs = [];
+    private readonly Dictionary<Connection, IWirePicture> _pictures = new(ReferenceEqualityComparer.Instance);
     private GraphNode.Resource[] _slots = [];
 
     public int SlotCount => _slots.Length;
@@ -65,6 +67,12 @@ public sealed class GraphSnapshot : IDisposable
                 InputItemIndex = inputItem,
                 OriginalConnection = connection,
             };
+        }
+
+        foreach (Connection gone in _pictures.Keys.Except(model.Connections).ToArray())
+        {
+            _pictures.Remove(gone, out IWirePicture? picture);
+            picture!.Dispose();
         }
     }
 
@@ -130,8 +138,11 @@ public sealed class GraphSnapshot : IDisposable
 
                     if (_inputs.TryGetValue((slot, item), out ConnectionSnapshot connection))
                     {
-                        PropagateResult result = resource.ItemValues[item].PropagateFrom(
-                            _slots[connection.OutputSlotIndex].ItemValues[connection.OutputItemIndex]);
+                        IItemValue source = _slots[connection.OutputSlotIndex].ItemValues[connection.OutputItemIndex];
+                        PropagateResult result = resource.ItemValues[item] is ItemValue<RenderNode> picture
+                                                 && TryCarryPicture(connection, source, picture, context)
+                            ? PropagateResult.Converted
+                            : resource.ItemValues[item].PropagateFrom(source);
                         connection.OriginalConnection.Status = result switch
                         {
                             PropagateResult.Success => ConnectionStatus.Success,
@@ -154,6 +165,28 @@ public sealed class GraphSnapshot : IDisposable
         }
     }
 
+    // A value that can draw itself (a shader image) reaches a picture input as the picture it
+    // draws; the picture lives with the connection so that it is updated, not rebuilt.
+    private bool TryCarryPicture(ConnectionSnapshot connection, IItemValue source, ItemValue<RenderNode> target, GraphCompositionContext context)
+    {
+        if (source.GetBoxed() is not IPictureWire wire)
+            return false;
+
+        Connection key = connection.OriginalConnection;
+        _pictures.TryGetValue(key, out IWirePicture? picture);
+        IWirePicture? previous = picture;
+        bool updated = wire.UpdatePicture(ref picture, _slots[connection.OutputSlotIndex].RequireOriginal(), key.Output, context);
+        if (!ReferenceEquals(previous, picture))
+            previous?.Dispose();
+        if (picture != null)
+            _pictures[key] = picture;
+        else
+            _pictures.Remove(key);
+        if (updated)
+            target.Value = picture!.RenderNode;
+        return updated;
+    }
+
     public int FindSlotIndex(GraphNode? node) => node != null && _slotIndices.TryGetValue(node, out int slot) ? slot : -1;
 
     public GraphNode.Resource? GetResource(int slot) => (uint)slot < (uint)_slots.Length ? _slots[slot] : null;
@@ -169,6 +202,9 @@ public sealed class GraphSnapshot : IDisposable
     {
         foreach (GraphNode.Resource resource in _resources.Values)
             resource.Dispose();
+        foreach (IWirePicture picture in _pictures.Values)
+            picture.Dispose();
+        _pictures.Clear();
         _resources.Clear();
         _slots = [];
         _slotIndices.Clear();
