@@ -22,12 +22,6 @@ public abstract class RenderNode : IDisposable
 
     public abstract void Process(RenderNodeContext context);
 
-    /// <summary>
-    /// Bounds of what this node outputs over an input with the given bounds, when that differs from
-    /// the input's own; consulted for effect and shader-graph fragments. Null keeps the input's.
-    /// </summary>
-    public virtual Rect? MeasureBounds(Rect inputBounds) => null;
-
     public void Dispose()
     {
         if (IsDisposed)

@@ -124,11 +124,11 @@ public sealed class RenderNodeContext
         => new(new TransformOperation(input, matrix), input.Bounds.TransformToAABB(matrix), false, input.CanBeUsedAsShadowInput);
 
     public RenderFragmentHandle Effect(RenderFragmentHandle input, FilterOperation operation)
-        => new(new EffectOperation(input, operation), Node.MeasureBounds(input.Bounds) ?? input.Bounds, false, input.CanBeUsedAsShadowInput);
+        => new(new EffectOperation(input, operation), input.Bounds, false, input.CanBeUsedAsShadowInput);
 
-    // The bounds are the input's unless the node resolves its output image (MeasureBounds).
+    // The bounds are those of the graph's output image as the description resolves it over the input.
     public RenderFragmentHandle ShaderGraph(RenderFragmentHandle input, ShaderGraphDescription description, IReadOnlyList<RenderFragmentHandle> externals)
-        => new(new ShaderGraphOperation(input, description, externals.ToArray()), Node.MeasureBounds(input.Bounds) ?? input.Bounds, true, false);
+        => new(new ShaderGraphOperation(input, description, externals.ToArray()), description.Output.ResolveBounds(input.Bounds), true, false);
 
     public RenderFragmentHandle PaintedSource<TState>(
         TState state,

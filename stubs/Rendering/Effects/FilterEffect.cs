@@ -91,6 +91,9 @@ public sealed class FilterEffectContext
 
     public void ShaderGraph(ShaderGraphDescription description)
     {
+        // A graph with no picture entering it still draws its output image, where that has bounds of its own.
+        if (_targets.Count == 0 && description.Output.ResolveBounds(Rect.Empty) is { IsEmpty: false } bounds)
+            _targets.Add(RenderFragmentHandle.Blank(bounds));
         for (int i = 0; i < _targets.Count; i++)
             _targets[i] = _render.ShaderGraph(_targets[i], description, []);
     }
