@@ -1,4 +1,7 @@
+using Galvolia.Graphics.Shaders;
 using Galvolia.Media;
+using Galvolia.NodeGraph.Composition;
+using Galvolia.NodeGraph.Nodes.Shaders;
 
 namespace Galvolia.NodeGraph;
 
@@ -7,6 +10,14 @@ public class InputPort<T> : NodeMember<T>, IInputPort
     public IProperty<Reference<Connection>> Connection { get; } = Galvolia.Property.CreateValue<Reference<Connection>>(default);
 
     public virtual Color Color => Colors.White;
+
+    public override IItemValue CreateItemValue()
+    {
+        var value = new ItemValue<T>();
+        // A picture that reaches a shader image input is recorded as an image of the graph.
+        (value as ItemValue<ShaderGraphValue<ShaderImage>>)?.AcceptPicture();
+        return value;
+    }
 
     public virtual void NotifyConnected(Connection connection)
     {

@@ -50,13 +50,13 @@ public class ShaderFullscreenPassNode : ShaderGraphicsPassNode
     private protected override IReadOnlyList<(ShaderStage Stage, string Source)> GetStages()
     {
         // CreateProgram reads stages[0], so this must always yield at least one stage.
-        return [(ShaderStage.PixelFragment, Code.Value)];
+        return [(ShaderStage.Fragment, Code.Value)];
     }
 
     private protected override ShaderProgram CreateProgram(
         IReadOnlyList<(ShaderStage Stage, string Source)> stages)
     {
-        return ShaderProgram.Fullscreen(new ShaderSource(stages[0].Source, ShaderLanguage.Slang));
+        return ShaderProgram.Fullscreen(new ShaderSource(stages[0].Source, ShaderLanguage.Glsl));
     }
 
     private protected override void RecordPass(
@@ -76,6 +76,10 @@ public class ShaderFullscreenPassNode : ShaderGraphicsPassNode
         ShaderImage workImage)
     {
     }
+
+    // This type's own scan names Code before AddCodeInput makes its port.
+    protected override IEnumerable<IProperty> ScanPropertiesCore<T>()
+        => typeof(T) == typeof(ShaderFullscreenPassNode) ? [ScanCode(Code, nameof(Code))] : base.ScanPropertiesCore<T>();
 
     public override Resource ToResource(CompositionContext context)
     {

@@ -132,7 +132,7 @@ internal sealed class ShaderGraphPicture : IWirePicture, IDisposable
     {
         // Returns null on reaching a node that is neither an owner nor a group, or a group with no
         // inner source for the output.
-        while (node is not IShaderPictureOwner owner)
+        while (node is not IShaderPictureOwner)
         {
             if (node is not GroupNode group || group.FindInnerSource(output) is not var (inner, innerOutput))
             {
@@ -143,7 +143,7 @@ internal sealed class ShaderGraphPicture : IWirePicture, IDisposable
             output = innerOutput;
         }
 
-        return owner;
+        return (IShaderPictureOwner)node;
     }
 
     public void Dispose()

@@ -17,9 +17,9 @@ public abstract class ShaderGraphicsPassNode : ShaderPassNode
 {
     protected ShaderGraphicsPassNode()
     {
-        // The default format is R8G8B8A8UNorm. If the port has no property, no default is set.
+        // The default format is Rgba8UNorm. If the port has no property, no default is set.
         Format = CreateInput<TextureFormat>(nameof(Format), ShaderPortDisplays.Get(nameof(Format)));
-        Format.Property?.SetValue(TextureFormat.R8G8B8A8UNorm);
+        Format.Property?.SetValue(TextureFormat.Rgba8UNorm);
         Targets = new()
         {
             Name = { Value = "Targets" },

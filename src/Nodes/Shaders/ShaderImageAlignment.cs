@@ -1,3 +1,4 @@
+using Galvolia.Graphics;
 using Galvolia.Graphics.Backend;
 using Galvolia.Graphics.Shaders;
 
@@ -65,7 +66,7 @@ internal static class ShaderImageAlignment
             recording.UniqueName($"{name}.aligned"),
             frame,
             image.Format,
-            backgroundColor: 0f,
+            padding: 0f,
             resolutionScale: frame.ResolutionScale);
         // The aligned image takes frame as its raster source, so the To block written below
         // describes the output frame's space.

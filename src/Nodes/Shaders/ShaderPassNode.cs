@@ -700,8 +700,8 @@ public abstract partial class ShaderPassNode : ShaderDynamicNode, IShaderPicture
 		/// </summary>
 		private static TextureFormat FormatFor(ShaderColorOutputLayout output, TextureFormat format) => output.ScalarKind switch
 		{
-			ShaderScalarKind.Unsigned => TextureFormat.R16G16B16A16UInt,
-			ShaderScalarKind.Signed => TextureFormat.R16G16B16A16SInt,
+			ShaderScalarKind.UnsignedInt => TextureFormat.R16G16B16A16UInt,
+			ShaderScalarKind.SignedInt => TextureFormat.R16G16B16A16SInt,
 			_ => format,
 		};
 	}
