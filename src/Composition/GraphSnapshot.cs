@@ -1,5 +1,6 @@
 using Galvolia.Composition;
 using Galvolia.Graphics.Rendering;
+using Galvolia.NodeGraph.Nodes.Shaders;
 
 namespace Galvolia.NodeGraph.Composition;
 
@@ -142,7 +143,9 @@ public sealed class GraphSnapshot : IDisposable
                         PropagateResult result = resource.ItemValues[item] is ItemValue<RenderNode> picture
                                                  && TryCarryPicture(connection, source, picture, context)
                             ? PropagateResult.Converted
-                            : resource.ItemValues[item].PropagateFrom(source);
+                            : connection.OutputSlotIndex >= slot && ShaderPictureWires.TryFeedBack(source, resource.ItemValues[item])
+                                ? PropagateResult.Success
+                                : resource.ItemValues[item].PropagateFrom(source);
                         connection.OriginalConnection.Status = result switch
                         {
                             PropagateResult.Success => ConnectionStatus.Success,

@@ -393,9 +393,8 @@ public class ShaderPassTests
         var first = graph.Add(new ShaderFullscreenPassNode());
         var second = graph.Add(new ShaderFullscreenPassNode());
         graph.Connect(Out(first, "Out.color"), In(second, "In.source"));
-        // Connections carry each evaluation's values, so the loop back is a value that reads the
-        // second pass's output only when it is recorded.
-        Set(first, "In.source", new ShaderGraphValue<ShaderImage>(recording => recording.Evaluate(Value(graph, second, "Out.color"))));
+        graph.Connect(Out(second, "Out.color"), In(first, "In.source"));
+        graph.Evaluate();
         graph.Evaluate();
 
         var failure = Assert.Throws<ShaderPassFailureException>(() => ShaderGraphRecordingContext.Build(Value(graph, second, "Out.color"), out _, out _));

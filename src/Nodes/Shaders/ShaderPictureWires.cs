@@ -1,3 +1,4 @@
+using System.Reflection;
 using Galvolia.Graphics.Rendering;
 using Galvolia.Graphics.Shaders;
 using Galvolia.NodeGraph.Composition;
@@ -23,4 +24,24 @@ internal static class ShaderPictureWires
             return boxed is null or RenderNode;
         });
     }
+
+    /// <summary>
+    /// A shader value fed back along a cycle of the graph is read when it is recorded, not copied
+    /// from the last evaluation, so the recording meets the cycle instead of an ever longer chain.
+    /// </summary>
+    public static bool TryFeedBack(IItemValue source, IItemValue target)
+    {
+        Type type = target.GetType();
+        if (source.GetBoxed() is not IShaderGraphValue || !type.IsGenericType
+            || type.GetGenericArguments()[0] is not { IsGenericType: true } value
+            || value.GetGenericTypeDefinition() != typeof(ShaderGraphValue<>))
+            return false;
+
+        object deferred = typeof(ShaderPictureWires).GetMethod(nameof(Deferred), BindingFlags.NonPublic | BindingFlags.Static)!
+            .MakeGenericMethod(value.GetGenericArguments()[0]).Invoke(null, [source])!;
+        return target.PropagateFrom(new ItemValue<object> { Value = deferred }) == PropagateResult.Success;
+    }
+
+    private static ShaderGraphValue<T> Deferred<T>(IItemValue source)
+        => new(recording => recording.Evaluate((ShaderGraphValue<T>)source.GetBoxed()!));
 }
