@@ -1,4 +1,6 @@
 using Galvolia.Graphics;
+using Galvolia.NodeGraph.Nodes;
+using Galvolia.NodeGraph.Nodes.Group;
 using Galvolia.NodeGraph.Nodes.Utilities;
 using Galvolia.NodeGraph.Nodes.Utilities.Struct;
 
@@ -6,6 +8,58 @@ namespace Galvolia.NodeGraph.Tests;
 
 public class GraphEvaluationTests
 {
+    [Fact]
+    public void RandomNumberReachesTheOutputNodeAndChangesAtEachEvaluation()
+    {
+        using var graph = new TestGraph();
+        var random = graph.Add(new RandomSingleNode());
+        var output = graph.Add(new OutputNode());
+        random.Minimum.Property!.SetValue(2f);
+        random.Maximum.Property!.SetValue(6f);
+        graph.Connect(random.Value, output.InputPort);
+
+        graph.Evaluate();
+        var first = Assert.IsType<float>(graph.Resource<OutputNode.Resource>(output).InputPort);
+        graph.Evaluate();
+        var second = Assert.IsType<float>(graph.Resource<OutputNode.Resource>(output).InputPort);
+
+        Assert.InRange(first, 2f, 6f);
+        Assert.InRange(second, 2f, 6f);
+        Assert.NotEqual(first, second);
+    }
+
+    [Fact]
+    public void GroupMirrorsItsBoundaryAndEvaluatesItsInnerGraph()
+    {
+        using var graph = new TestGraph();
+        var group = graph.Add(new GroupNode());
+        var input = new GroupInput();
+        var inner = new SizeNode();
+        var output = new GroupOutput();
+        foreach (GraphNode node in new GraphNode[] { input, inner, output })
+            group.Group.Value.Nodes.Add(node);
+        Assert.True(input.AddNodePort(inner.Width, out _));
+        Assert.True(input.AddNodePort(inner.Height, out _));
+        Assert.True(output.AddNodePort(inner.Value, out _));
+
+        // Outputs first, then inputs, each named after the inner port.
+        Assert.Equal(["Size", "Width", "Height"], group.Items.Select(m => m.Name.Value));
+        Assert.IsAssignableFrom<IOutputPort>(group.Items[0]);
+        Assert.Equal((inner, (INodeMember)inner.Value), group.FindInnerSource(group.Items[0]));
+
+        var rect = graph.Add(new RectNode());
+        var outerWidth = graph.Add(new RandomSingleNode());
+        outerWidth.Minimum.Property!.SetValue(12f);
+        outerWidth.Maximum.Property!.SetValue(12f);
+        graph.Connect(outerWidth.Value, (INodePort)group.Items[1]);
+        ((InputPort<float>)group.Items[2]).Property!.SetValue(8f);
+        graph.Connect((IOutputPort)group.Items[0], rect.Size);
+
+        graph.Evaluate();
+
+        Assert.Equal(new Size(12, 8), graph.Resource<RectNode.Resource>(rect).Value.Size);
+    }
+
     [Fact]
     public void StructNodesBuildTheirValuesFromConnectedAndSetInputs()
     {
