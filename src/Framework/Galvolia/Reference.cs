@@ -14,15 +14,11 @@ public readonly record struct Reference<T>(T? Value)
 /// <summary>
 /// A position on the timeline.
 /// </summary>
-public readonly record struct MediaTime(TimeSpan Time) : IComparable<MediaTime>
+public readonly record struct MediaTime(TimeSpan Time)
 {
-    public static readonly MediaTime Zero = default;
-
     public static MediaTime FromSeconds(double seconds) => new(TimeSpan.FromSeconds(seconds));
 
     public double ToSeconds() => Time.TotalSeconds;
-
-    public int CompareTo(MediaTime other) => Time.CompareTo(other.Time);
 
     public static MediaTime operator +(MediaTime a, MediaTime b) => new(a.Time + b.Time);
 
