@@ -30,13 +30,7 @@ public class GraphCompositionContext(MediaTime time) : CompositionContext
 
     internal GraphSnapshot? Snapshot { get; set; }
 
-    public bool HasConnection(INodePort port) => port switch
-    {
-        IInputPort input => !input.Connection.Value.IsNull,
-        IListPort list => list.Connections.Count > 0,
-        IOutputPort output => output.Connections.Count > 0,
-        _ => false,
-    };
+    public bool HasConnection(IInputPort port) => !port.Connection.Value.IsNull;
 
     /// <summary>
     /// The values at a list input, in the order of its connections; a value that cannot become a T

@@ -16,10 +16,6 @@ public sealed class GraphSnapshot : IDisposable
     private readonly Dictionary<Connection, IWirePicture> _pictures = new(ReferenceEqualityComparer.Instance);
     private GraphNode.Resource[] _slots = [];
 
-    public int SlotCount => _slots.Length;
-
-    public IReadOnlyCollection<ConnectionSnapshot> Connections => _inputs.Values;
-
     public void Build(GraphModel model, CompositionContext context)
     {
         // A node whose members changed gets a new resource, since resources may cache indices.
