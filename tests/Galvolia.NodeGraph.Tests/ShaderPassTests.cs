@@ -394,8 +394,7 @@ public class ShaderPassTests
         var second = graph.Add(new ShaderFullscreenPassNode());
         graph.Connect(Out(first, "Out.color"), In(second, "In.source"));
         graph.Connect(Out(second, "Out.color"), In(first, "In.source"));
-        graph.Evaluate();
-        graph.Evaluate();
+        graph.Evaluate(); // the first evaluation already meets the cycle.
 
         var failure = Assert.Throws<ShaderPassFailureException>(() => ShaderGraphRecordingContext.Build(Value(graph, second, "Out.color"), out _, out _));
 

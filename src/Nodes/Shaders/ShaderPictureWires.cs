@@ -31,16 +31,18 @@ internal static class ShaderPictureWires
     /// </summary>
     public static bool TryFeedBack(IItemValue source, IItemValue target)
     {
-        Type type = target.GetType();
-        if (source.GetBoxed() is not IShaderGraphValue || !type.IsGenericType
-            || type.GetGenericArguments()[0] is not { IsGenericType: true } value
-            || value.GetGenericTypeDefinition() != typeof(ShaderGraphValue<>))
+        // Decided from the item types: on the first evaluation the source holds no value yet.
+        if (ShaderValueType(target) is not { } value || ShaderValueType(source) != value)
             return false;
 
         object deferred = typeof(ShaderPictureWires).GetMethod(nameof(Deferred), BindingFlags.NonPublic | BindingFlags.Static)!
             .MakeGenericMethod(value.GetGenericArguments()[0]).Invoke(null, [source])!;
         return target.PropagateFrom(new ItemValue<object> { Value = deferred }) == PropagateResult.Success;
     }
+
+    private static Type? ShaderValueType(IItemValue item)
+        => item.GetType() is { IsGenericType: true } type && type.GetGenericArguments()[0] is { IsGenericType: true } value
+           && value.GetGenericTypeDefinition() == typeof(ShaderGraphValue<>) ? value : null;
 
     private static ShaderGraphValue<T> Deferred<T>(IItemValue source)
         => new(recording => recording.Evaluate((ShaderGraphValue<T>)source.GetBoxed()!));
