@@ -137,7 +137,7 @@ public abstract class GraphNode : EngineObject
     }
 
     /// <summary>
-    /// Restores the saved values into the members of the same name.
+    /// Restores the saved values into the members of the same name that Serialize saved them from.
     /// </summary>
     public override void Deserialize(ICoreSerializationContext context)
     {
@@ -148,7 +148,7 @@ public abstract class GraphNode : EngineObject
         foreach (JsonObject entry in context.GetValue<JsonArray>(nameof(Items))?.OfType<JsonObject>() ?? [])
         {
             string? name = entry["Name"]?.GetValue<string>();
-            if (entry["Value"] is { } value && Items.FirstOrDefault(m => m.Name.Value == name) is { } member)
+            if (entry["Value"] is { } value && Items.FirstOrDefault(m => m.Name.Value == name && m is not (IOutputPort or INodeMonitor)) is { } member)
                 member.Property.SetValue(value.Deserialize(member.AssociatedType, CoreSerializer.Options));
         }
     }

@@ -185,12 +185,16 @@ public class ShaderPictureTests
         var repeat = new ShaderRepeatNode();
         Body(repeat);
         repeat.Count.Property!.SetValue(3);
+        // A carried port has an input and an output of one name; the saved value belongs to the input.
+        repeat.Group.Value.Output.Value!.AddNodePort(repeat.Group.Value.Nodes.OfType<ShaderLoopInfoNode>().Single().Index, out _);
+        Port(repeat, "Index").Property.SetValue(-7);
         var loop = (ShaderRepeatNode)CoreSerializer.DeserializeFromJsonObject(CoreSerializer.SerializeToJsonObject(repeat), typeof(GraphNode))!;
 
         Assert.Equal(repeat.Items.Select(m => m.Name.Value), loop.Items.Select(m => m.Name.Value));
         Assert.Equal(3, loop.Count.Property!.GetValue());
+        Assert.Equal(-7, Port(loop, "Index").Property.GetValue());
         Assert.Equal(repeat.Group.Value.Nodes.Select(n => n.GetType()), loop.Group.Value.Nodes.Select(n => n.GetType()));
-        Assert.Equal(3, loop.Group.Value.Connections.Count);
+        Assert.Equal(4, loop.Group.Value.Connections.Count);
         Assert.Equal(StepIndex, loop.Group.Value.Nodes.OfType<ShaderFullscreenPassNode>().Single().Code.Value);
     }
 }
