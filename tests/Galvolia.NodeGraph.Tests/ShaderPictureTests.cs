@@ -76,12 +76,19 @@ public class ShaderPictureTests
         var moved = graph.Add(new MeasureNode());
         graph.Connect(transform.Output, moved.Input);
         var unconnected = graph.Add(new MeasureNode());
+        // A pass with no source cannot bound itself; it is measured over the target domain.
+        var unbounded = graph.Add(new MeasureNode());
+        graph.Connect(Out(graph.Add(new ShaderFullscreenPassNode()), "Out.color"), unbounded.Input);
 
         graph.Evaluate();
 
         Assert.Equal(new Rect(10, 20, 300, 200), Measured(graph, direct));
         Assert.Equal(new Rect(15, 27, 300, 200), Measured(graph, moved));
         Assert.Equal(Rect.Empty, Measured(graph, unconnected));
+        Assert.Equal(Rect.Empty, Measured(graph, unbounded));
+
+        graph.Evaluate(targetDomain: new Rect(0, 0, 640, 360));
+        Assert.Equal(new Rect(0, 0, 640, 360), Measured(graph, unbounded));
     }
 
     [Fact]

@@ -20,9 +20,9 @@ internal sealed class TestGraph : IDisposable
 
     public Connection Connect(IOutputPort output, INodePort input) => Model.Connect(output, input);
 
-    public void Evaluate(double seconds = 0)
+    public void Evaluate(double seconds = 0, Graphics.Rect? targetDomain = null)
     {
-        var context = new GraphCompositionContext(MediaTime.FromSeconds(seconds));
+        var context = new GraphCompositionContext(MediaTime.FromSeconds(seconds)) { TargetDomain = targetDomain };
         Snapshot.Build(Model, context);
         Snapshot.Evaluate(context);
     }

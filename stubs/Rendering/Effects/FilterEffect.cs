@@ -91,9 +91,12 @@ public sealed class FilterEffectContext
 
     public void ShaderGraph(ShaderGraphDescription description)
     {
-        // A graph with no picture entering it still draws its output image, where that has bounds of its own.
-        if (_targets.Count == 0 && description.Output.ResolveBounds(Rect.Empty) is { IsEmpty: false } bounds)
-            _targets.Add(RenderFragmentHandle.Blank(bounds));
+        // A graph with no picture entering it still draws its output image, over its own bounds or
+        // else the target domain.
+        if (_targets.Count == 0)
+            _targets.Add(RenderFragmentHandle.Blank(description.Output.ResolveBounds(Rect.Empty) is { IsEmpty: false } bounds
+                ? bounds
+                : _render.RequireTargetDomain()));
         for (int i = 0; i < _targets.Count; i++)
             _targets[i] = _render.ShaderGraph(_targets[i], description, []);
     }
