@@ -8,6 +8,7 @@ using Galvolia.Media;
 using Galvolia.Media.Decoding;
 using Galvolia.Media.Source;
 using Galvolia.NodeGraph.Composition;
+using Galvolia.NodeGraph.Nodes.Group;
 
 namespace Galvolia.NodeGraph.Generative;
 
@@ -291,11 +292,22 @@ public abstract class GenerativeNode : GraphNode
     {
         GraphModel model = FindHierarchicalParent<GraphModel>()
             ?? throw new InvalidOperationException("The node is not in a graph.");
+        // The outermost graph is evaluated, so that values entering the groups around the node reach it.
+        var groups = new Stack<GroupNode>();
+        while (model.HierarchicalParent is GroupNode group && group.FindHierarchicalParent<GraphModel>() is { } outer)
+        {
+            groups.Push(group);
+            model = outer;
+        }
+
         var context = new GraphCompositionContext(time);
         using var snapshot = new GraphSnapshot();
         snapshot.Build(model, context);
         snapshot.Evaluate(context);
-        GraphNode.Resource resource = snapshot.GetResource(snapshot.FindSlotIndex(this))!;
+        GraphSnapshot inner = snapshot;
+        foreach (GroupNode group in groups)
+            inner = ((GroupNode.Resource)inner.GetResource(inner.FindSlotIndex(group))!).InnerSnapshot!;
+        GraphNode.Resource resource = inner.GetResource(inner.FindSlotIndex(this))!;
         return Enumerable.Range(0, variations).Select(i => BuildVariation(resource, context, i)).ToArray();
     }
 

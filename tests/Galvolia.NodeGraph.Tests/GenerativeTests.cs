@@ -4,6 +4,7 @@ using Galvolia.Media.Decoding;
 using Galvolia.Media.Source;
 using Galvolia.NodeGraph.Generative;
 using Galvolia.NodeGraph.Nodes.Generative;
+using Galvolia.NodeGraph.Nodes.Group;
 
 namespace Galvolia.NodeGraph.Tests;
 
@@ -159,11 +160,17 @@ public class GenerativeTests
     {
         using var graph = new TestGraph();
         var source = AddImageNode(graph, GenerativeSeedControl.Increment);
-        var edit = graph.Add(new AiImageEditNode());
+        // The edit sits in a group; its picture enters through the group's boundary.
+        var group = graph.Add(new GroupNode());
+        var edit = new AiImageEditNode();
+        var boundary = new GroupInput();
+        group.Group.Value.Nodes.Add(edit);
+        group.Group.Value.Nodes.Add(boundary);
+        boundary.AddNodePort(edit.Image, out _);
         edit.EditTask.Property!.SetValue(task);
         edit.Prompt.Property!.SetValue("as a watercolour");
         edit.SeedControl.Property!.SetValue(GenerativeSeedControl.Fixed);
-        graph.Connect(source.Output, edit.Image);
+        graph.Connect(source.Output, (INodePort)group.Items.Single(m => m is IInputPort));
         await source.RunAsync(_host, _service);
 
         GenerationRecord record = Assert.Single(await edit.RunAsync(_host, _service));
