@@ -67,7 +67,8 @@ public sealed class EffectOperation(RenderFragmentHandle input, FilterOperation 
     }
 }
 
-// Without a GPU the graph cannot run, so the preview shows its source picture.
+// Without a GPU the graph cannot run, so the preview shows its source picture; how that drawing
+// ended is told to the description's execution observer.
 public sealed class ShaderGraphOperation(RenderFragmentHandle input, ShaderGraphDescription description, IReadOnlyList<RenderFragmentHandle> externals) : RenderOperation
 {
     public RenderFragmentHandle Input { get; } = input;
@@ -76,5 +77,18 @@ public sealed class ShaderGraphOperation(RenderFragmentHandle input, ShaderGraph
 
     public IReadOnlyList<RenderFragmentHandle> Externals { get; } = externals;
 
-    public override void Render(SoftwareCanvas canvas) => Input.Operation.Render(canvas);
+    public override void Render(SoftwareCanvas canvas)
+    {
+        try
+        {
+            Input.Operation.Render(canvas);
+        }
+        catch (Exception ex)
+        {
+            Description.ExecutionObserver?.Invoke(ex);
+            throw;
+        }
+
+        Description.ExecutionObserver?.Invoke(null);
+    }
 }

@@ -1,4 +1,7 @@
 using Galvolia.Graphics;
+using Galvolia.Graphics.Operation;
+using Galvolia.Graphics.Rendering;
+using Galvolia.Graphics.Rendering.V2;
 using Galvolia.Graphics.Shaders;
 using Galvolia.Media;
 using Galvolia.NodeGraph.Composition;
@@ -115,6 +118,22 @@ public class ShaderPictureTests
         var sampled = description.Commands.OfType<ShaderGraphCommand.Pass>().SelectMany(p => p.Commands.OfType<ShaderPassCommand.SampledImage>()).Select(s => s.Image);
         Assert.Contains(description.Source, sampled);
         Assert.Contains(external.Image, sampled);
+
+        // A run whose drawing fails reaches the pass's Error monitor; a later good run clears it.
+        var failing = new FilterEffectInputBinding([new RenderFragmentHandle(new FailingOperation(), new Rect(0, 0, 8, 8), true, false)]);
+        using (failing.Enter())
+            Assert.Throws<InvalidOperationException>(() => new RenderNodeRenderer(picture, new()).Rasterize(new Rect(0, 0, 8, 8), 8, 8));
+        Assert.Equal(FailingOperation.Message, pass.Error.Value);
+        using (new FilterEffectInputBinding(new Rect(0, 0, 8, 8)).Enter())
+            new RenderNodeRenderer(picture, new()).Rasterize(new Rect(0, 0, 8, 8), 8, 8);
+        Assert.Null(pass.Error.Value);
+    }
+
+    private sealed class FailingOperation : RenderOperation
+    {
+        public const string Message = "The device was lost.";
+
+        public override void Render(SoftwareCanvas canvas) => throw new InvalidOperationException(Message);
     }
 
     [Fact]
