@@ -8,14 +8,24 @@ namespace Galvolia.Graphics.Rendering;
 /// </summary>
 public abstract class RenderNode : IDisposable
 {
+    private static long s_lastStamp;
     private bool _changed = true;
+    private long _stamp = Interlocked.Increment(ref s_lastStamp);
 
     public bool IsDisposed { get; private set; }
 
     // New nodes start changed, so a consumer that checks this draws them at least once.
     public virtual bool HasChanges => _changed;
 
-    public void MarkChanged() => _changed = true;
+    // Grows with every change marked in the tree, so a reader that keeps the node can see it was
+    // changed in place whoever accepted the changes.
+    public virtual long Version => _stamp;
+
+    public void MarkChanged()
+    {
+        _changed = true;
+        _stamp = Interlocked.Increment(ref s_lastStamp);
+    }
 
     // Called by whoever consumed the tree (e.g. a preview that re-rasterizes only on change).
     public virtual void AcceptChanges() => _changed = false;
@@ -47,6 +57,8 @@ public class ContainerRenderNode : RenderNode
     public IReadOnlyList<RenderNode> Children => _children;
 
     public override bool HasChanges => base.HasChanges || _children.Any(c => c.HasChanges);
+
+    public override long Version => _children.Select(c => c.Version).Append(base.Version).Max();
 
     public void AddChild(RenderNode child)
     {

@@ -104,6 +104,32 @@ public class DrawingNodeTests
     }
 
     [Fact]
+    public void ADrawableBrushPaintsItsPictureAgainWhenThePictureChangesInPlace()
+    {
+        using var graph = new TestGraph();
+        var picture = AddShape(graph);
+        var brush = graph.Add(new FactoryNode<DrawableBrush>());
+        graph.Connect(picture.Output, In<RenderNode?>(brush, "Drawable"));
+        var square = graph.Add(new RectGeometryNode());
+        In<float>(square, "Width").Property!.SetValue(20f);
+        In<float>(square, "Height").Property!.SetValue(20f);
+        var shape = graph.Add(new GeometryShapeNode());
+        graph.Connect(square.Geometry, shape.Geometry);
+        graph.Connect(brush.Brush, shape.Fill);
+        var preview = graph.Add(new PreviewNode());
+        graph.Connect(shape.Output, preview.Input);
+        graph.Evaluate();
+        Assert.Equal(new Media.Pixel.Rgba8888(255, 0, 0, 255), preview.Preview.Value![128, 128]);
+
+        // The same picture node, filled green and wider.
+        graph.Model.Nodes.OfType<FactoryNode<SolidColorBrush>>().Single().Object.Color.Value = Color.FromRgb(0, 255, 0);
+        In<float>(graph.Model.Nodes.OfType<EllipseGeometryNode>().Single(), "Width").Property!.SetValue(80f);
+        graph.Evaluate();
+
+        Assert.Equal(new Media.Pixel.Rgba8888(0, 255, 0, 255), preview.Preview.Value![128, 128]);
+    }
+
+    [Fact]
     public void TextImageVideoAndSceneNodesOutputPicturesOfTheirObjects()
     {
         using var graph = new TestGraph();

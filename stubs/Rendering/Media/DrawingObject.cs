@@ -3,6 +3,7 @@
 using System.Reflection;
 using Galvolia.Composition;
 using Galvolia.Engine;
+using Galvolia.Graphics.Rendering;
 
 namespace Galvolia.Media;
 
@@ -48,7 +49,8 @@ public abstract class PropertySnapshotResource : EngineObject.Resource
 
     public override void Reconcile(EngineObject obj, CompositionContext context, ref bool versionBumped)
     {
-        object?[] values = ((IDrawingObject)obj).Properties.Select(p => p.GetValue()).ToArray();
+        // A picture is compared with its version too, since it can change in place.
+        object?[] values = ((IDrawingObject)obj).Properties.Select(p => p.GetValue() is RenderNode node ? (node, node.Version) : p.GetValue()).ToArray();
         if (_values is null || !ReferenceEquals(GetOriginal(), obj) || !values.SequenceEqual(_values))
         {
             _values = values;
