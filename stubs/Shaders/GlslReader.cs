@@ -74,7 +74,6 @@ internal sealed class GlslReader
     private ImmutableArray<ShaderValueLayout> _pushConstants = [];
     private string? _pushConstantName;
     private int _pushConstantSize;
-    private (int X, int Y, int Z) _localSize = (1, 1, 1);
     private bool _hasMain;
     private int _pos;
 
@@ -108,7 +107,7 @@ internal sealed class GlslReader
         if (!_hasMain)
             throw Error(_tokens[^1].Line, "the code has no 'void main()'");
         return new ShaderStageLayout(_stage, [.. _descriptors], _pushConstantName, _pushConstants, _pushConstantSize,
-            [.. _outputs], [.. _specializations], _localSize);
+            [.. _outputs], [.. _specializations]);
     }
 
     // ---- Tokens ----
@@ -491,25 +490,6 @@ internal sealed class GlslReader
             return; // tessellation, geometry and fragment-origin layouts need nothing from reflection
         if (_stage != ShaderStage.Compute)
             throw Error(q.Line, "local_size applies only to compute shaders");
-        _localSize = (LocalSize(q, "x"), LocalSize(q, "y"), LocalSize(q, "z"));
-    }
-
-    private int LocalSize(Qualifiers q, string axis)
-    {
-        long size = q.Layout.ContainsKey($"local_size_{axis}") ? LayoutInt(q, $"local_size_{axis}") : 1;
-        if (q.Layout.ContainsKey($"local_size_{axis}_id"))
-        {
-            // The size's own constant is implicit and 32-bit; any given 32-bit integer sets it.
-            uint id = (uint)LayoutInt(q, $"local_size_{axis}_id");
-            foreach (var constant in _given)
-            {
-                if (constant.ConstantId == id && (constant.Stages == ShaderStage.None || (constant.Stages & _stage) != 0))
-                    size = (int)(uint)constant.Bits;
-            }
-        }
-
-        if (size < 1) throw Error(q.Line, $"local_size_{axis} must be at least 1");
-        return (int)size;
     }
 
     private void DeclareVariable(Qualifiers q, GlslType type, Token name, int[] dims, List<Token>? initializer)

@@ -74,8 +74,7 @@ public sealed record ShaderStageLayout(
     ImmutableArray<ShaderValueLayout> PushConstants,
     int PushConstantSize,
     ImmutableArray<ShaderColorOutputLayout> ColorOutputs,
-    ImmutableArray<ShaderSpecializationLayout> SpecializationConstants,
-    (int X, int Y, int Z) LocalSize);
+    ImmutableArray<ShaderSpecializationLayout> SpecializationConstants);
 
 public sealed record SamplerState(
     SamplerFilter MinFilter, SamplerFilter MagFilter, SamplerAddressMode AddressU, SamplerAddressMode AddressV)

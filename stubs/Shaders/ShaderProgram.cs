@@ -55,8 +55,6 @@ public sealed class ShaderProgram
             PushConstantSize = Math.Max(PushConstantSize, layout.PushConstantSize);
             if (stage == ShaderStage.Fragment)
                 ColorOutputs = layout.ColorOutputs;
-            if (stage == ShaderStage.Compute)
-                LocalSize = layout.LocalSize;
         }
 
         Descriptors = descriptors;
@@ -67,9 +65,6 @@ public sealed class ShaderProgram
     public ImmutableArray<(ShaderStage Stage, ShaderSource Source)> Stages { get; }
 
     public ImmutableArray<SpecializationConstant> Constants { get; }
-
-    /// <summary>The workgroup size of a compute program, (1, 1, 1) for the others.</summary>
-    internal (int X, int Y, int Z) LocalSize { get; } = (1, 1, 1);
 
     internal IReadOnlyDictionary<int, ShaderDescriptorLayout> Descriptors { get; }
 

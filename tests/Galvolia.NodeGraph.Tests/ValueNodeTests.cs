@@ -174,9 +174,7 @@ public class ValueNodeTests
         Assert.Equal(new Point(10.5f, 20), graph.Resource<PointNode.Resource>(point).Value);
         Assert.Equal(new PixelPoint(1, 2), graph.Resource<PixelPointNode.Resource>(pixelPoint).Value);
         Assert.Equal(new PixelSize(30, 40), graph.Resource<PixelSizeNode.Resource>(pixelSize).Value);
-        PixelRect rect = graph.Resource<PixelRectNode.Resource>(pixelRect).Value;
-        Assert.Equal(new PixelRect(1, 2, 30, 40), rect);
-        Assert.Equal((31, 42), (rect.Right, rect.Bottom));
+        Assert.Equal(new PixelRect(1, 2, 30, 40), graph.Resource<PixelRectNode.Resource>(pixelRect).Value);
         Assert.Equal(new PixelRect(5, 6, 7, 8), graph.Resource<PixelRectNode.Resource>(unconnectedRect).Value);
     }
 

@@ -47,12 +47,6 @@ public sealed class DecoderRegistry
 
         return null;
     }
-
-    public ImageSource? TryOpenImage(string path)
-    {
-        using FileStream stream = File.OpenRead(path);
-        return TryDecodeImage(Path.GetFileName(path), stream);
-    }
 }
 
 // Binary PPM with 8-bit channels: "P6 width height 255" then RGB triples.
