@@ -50,7 +50,8 @@ public abstract class PropertySnapshotResource : EngineObject.Resource
     public override void Reconcile(EngineObject obj, CompositionContext context, ref bool versionBumped)
     {
         // A picture is compared with its version too, since it can change in place.
-        object?[] values = ((IDrawingObject)obj).Properties.Select(p => p.GetValue() is RenderNode node ? (node, node.Version) : p.GetValue()).ToArray();
+        object?[] values = ((IDrawingObject)obj).Properties.Select(p => p.GetValue())
+            .Select(value => value is RenderNode node ? (node, node.Version) : value).ToArray();
         if (_values is null || !ReferenceEquals(GetOriginal(), obj) || !values.SequenceEqual(_values))
         {
             _values = values;
