@@ -90,8 +90,12 @@ internal sealed class ShaderGraphPicture : IWirePicture, IDisposable
 
     private void OnExecuted(Exception? failure)
     {
-        _executionError = failure?.Message;
-        Report(_explainer);
+        // The owner is read under the gate, so a result racing an owner switch reaches the new owner.
+        lock (_reportGate)
+        {
+            _executionError = failure?.Message;
+            Report(_explainer);
+        }
     }
 
     // Execution errors may be reported from another thread, so reporting and disposal are serialised.
