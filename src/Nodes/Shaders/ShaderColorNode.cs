@@ -60,9 +60,8 @@ public class ShaderColorNode : GraphNode
 
         public override void Update(GraphCompositionContext context)
         {
-            var color = Color;
             // The output holds linear values rather than the raw channel values.
-            Output = color.ToLinear();
+            Output = Color.ToLinear();
         }
 
         public Vector4 Output

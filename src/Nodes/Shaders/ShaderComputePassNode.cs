@@ -35,9 +35,9 @@ public class ShaderComputePassNode : ShaderPassNode
         "    imageStore(result, pixel, textureLod(source, (vec2(pixel) + 0.5) / vec2(size), 0.0));\n" +
         "}";
 
-    private static Attribute[]? __attrs_Code;
+    private static Attribute[]? s_codeAttributes;
 
-    private static IValidator? __validator_Code;
+    private static IValidator? s_codeValidator;
 
     public ShaderComputePassNode()
     {
@@ -52,7 +52,7 @@ public class ShaderComputePassNode : ShaderPassNode
 
     [DataType("Code")]
     [Display(Name = nameof(NodeGraphStrings.ShaderPort_Code), ResourceType = typeof(NodeGraphStrings))]
-    public IProperty<string> Code { get; } = new ValueOnlyProperty<string>(DefaultCode, (IValidator<string>?)null);
+    public IProperty<string> Code { get; } = new ValueOnlyProperty<string>(DefaultCode);
 
     /// <summary>
     /// A blank or whitespace-only name falls back to "Compute".
@@ -107,14 +107,14 @@ public class ShaderComputePassNode : ShaderPassNode
         {
             // The attributes and validator are cached in statics and shared by all instances. Each
             // scan still re-applies them to this instance's Code.
-            __attrs_Code ??=
+            s_codeAttributes ??=
             [
                 new DataTypeAttribute("Code"),
                 new DisplayAttribute { Name = nameof(NodeGraphStrings.ShaderPort_Code), ResourceType = typeof(NodeGraphStrings) }
             ];
-            __validator_Code ??= ((IProperty)Code).CreateValidator(__attrs_Code);
-            ((IProperty)Code).SetValidator(__validator_Code);
-            ((IProperty)Code).SetAttributes("Code", __attrs_Code);
+            s_codeValidator ??= ((IProperty)Code).CreateValidator(s_codeAttributes);
+            ((IProperty)Code).SetValidator(s_codeValidator);
+            ((IProperty)Code).SetAttributes("Code", s_codeAttributes);
             ((IProperty)Code).SetOwnerObject(this);
             yield return Code;
         }

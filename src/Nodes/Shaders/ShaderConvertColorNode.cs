@@ -131,14 +131,14 @@ public class ShaderConvertColorNode : ShaderImageProducerNode
             base.BindNodePortValues();
             var original = RequireOriginal();
 
-            if (ItemIndexMap.TryGetValue(original.Output, out int output_itemIdx))
-                _output_ItemValue = (Galvolia.NodeGraph.Composition.ItemValue<ShaderGraphValue<ShaderImage>>)ItemValues[output_itemIdx];
-            if (ItemIndexMap.TryGetValue(original.Image, out int image_itemIdx))
-                _image_ItemValue = (Galvolia.NodeGraph.Composition.ItemValue<ShaderGraphValue<ShaderImage>>)ItemValues[image_itemIdx];
-            if (ItemIndexMap.TryGetValue(original.From, out int from_itemIdx))
-                _from_ItemValue = (Galvolia.NodeGraph.Composition.ItemValue<ColorEncoding>)ItemValues[from_itemIdx];
-            if (ItemIndexMap.TryGetValue(original.To, out int to_itemIdx))
-                _to_ItemValue = (Galvolia.NodeGraph.Composition.ItemValue<ColorEncoding>)ItemValues[to_itemIdx];
+            if (ItemIndexMap.TryGetValue(original.Output, out int outputIndex))
+                _output_ItemValue = (Galvolia.NodeGraph.Composition.ItemValue<ShaderGraphValue<ShaderImage>>)ItemValues[outputIndex];
+            if (ItemIndexMap.TryGetValue(original.Image, out int imageIndex))
+                _image_ItemValue = (Galvolia.NodeGraph.Composition.ItemValue<ShaderGraphValue<ShaderImage>>)ItemValues[imageIndex];
+            if (ItemIndexMap.TryGetValue(original.From, out int fromIndex))
+                _from_ItemValue = (Galvolia.NodeGraph.Composition.ItemValue<ColorEncoding>)ItemValues[fromIndex];
+            if (ItemIndexMap.TryGetValue(original.To, out int toIndex))
+                _to_ItemValue = (Galvolia.NodeGraph.Composition.ItemValue<ColorEncoding>)ItemValues[toIndex];
         }
 
         public override void Reconcile(Galvolia.Engine.EngineObject obj, Galvolia.Composition.CompositionContext context, ref bool versionBumped)

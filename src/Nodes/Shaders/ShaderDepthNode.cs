@@ -111,10 +111,6 @@ public class ShaderDepthNode : GraphNode
             var load = Load;
             var clearDepth = ClearDepth;
             var clearStencil = ClearStencil;
-            ShaderGraphValue<ShaderImage>? shaderImage = image;
-            AttachmentLoadOp attachmentLoad = load;
-            float clearValueDepth = clearDepth;
-            uint clearValueStencil = clearStencil;
 
             var originalNode = RequireOriginal();
             // Stencil testing is on when either face input is connected. A face without a
@@ -135,11 +131,11 @@ public class ShaderDepthNode : GraphNode
             // state to the recorded pass.
             Output = new ShaderPassConfiguration(recording =>
             {
-                var img = recording.Require(shaderImage, NodeGraphStrings.ShaderPort_Image);
+                var img = recording.Require(image, NodeGraphStrings.ShaderPort_Image);
                 return recorded =>
                 {
                     // 深度添付を設定。
-                    recorded.Pass.DepthAttachment(img, attachmentLoad, clearValueDepth, clearValueStencil);
+                    recorded.Pass.DepthAttachment(img, load, clearDepth, clearStencil);
                     // depth/stencil試験の状態を設定。
                     recorded.Pass.DepthStencil(state);
                     // The image is also stored on the recorded object, not only in the pass state.
@@ -154,7 +150,7 @@ public class ShaderDepthNode : GraphNode
         /// </summary>
         public ShaderPassConfiguration? Output
         {
-            get => _output_ItemValue?.Value ?? null;
+            get => _output_ItemValue?.Value;
             set
             {
                 if (_output_ItemValue != null)
@@ -164,7 +160,7 @@ public class ShaderDepthNode : GraphNode
 
         public ShaderGraphValue<ShaderImage>? Image
         {
-            get => _image_ItemValue?.Value ?? null;
+            get => _image_ItemValue?.Value;
             set
             {
                 if (_image_ItemValue != null)
@@ -274,45 +270,45 @@ public class ShaderDepthNode : GraphNode
         {
             base.BindNodePortValues();
             var original = RequireOriginal();
-            if (ItemIndexMap.TryGetValue(original.Output, out var Output_index))
+            if (ItemIndexMap.TryGetValue(original.Output, out var outputIndex))
             {
-                _output_ItemValue = (ItemValue<ShaderPassConfiguration>)ItemValues[Output_index];
+                _output_ItemValue = (ItemValue<ShaderPassConfiguration>)ItemValues[outputIndex];
             }
-            if (ItemIndexMap.TryGetValue(original.Image, out var Image_index))
+            if (ItemIndexMap.TryGetValue(original.Image, out var imageIndex))
             {
-                _image_ItemValue = (ItemValue<ShaderGraphValue<ShaderImage>>)ItemValues[Image_index];
+                _image_ItemValue = (ItemValue<ShaderGraphValue<ShaderImage>>)ItemValues[imageIndex];
             }
-            if (ItemIndexMap.TryGetValue(original.Load, out var Load_index))
+            if (ItemIndexMap.TryGetValue(original.Load, out var loadIndex))
             {
-                _load_ItemValue = (ItemValue<AttachmentLoadOp>)ItemValues[Load_index];
+                _load_ItemValue = (ItemValue<AttachmentLoadOp>)ItemValues[loadIndex];
             }
-            if (ItemIndexMap.TryGetValue(original.ClearDepth, out var ClearDepth_index))
+            if (ItemIndexMap.TryGetValue(original.ClearDepth, out var clearDepthIndex))
             {
-                _clearDepth_ItemValue = (ItemValue<float>)ItemValues[ClearDepth_index];
+                _clearDepth_ItemValue = (ItemValue<float>)ItemValues[clearDepthIndex];
             }
-            if (ItemIndexMap.TryGetValue(original.ClearStencil, out var ClearStencil_index))
+            if (ItemIndexMap.TryGetValue(original.ClearStencil, out var clearStencilIndex))
             {
-                _clearStencil_ItemValue = (ItemValue<uint>)ItemValues[ClearStencil_index];
+                _clearStencil_ItemValue = (ItemValue<uint>)ItemValues[clearStencilIndex];
             }
-            if (ItemIndexMap.TryGetValue(original.Test, out var Test_index))
+            if (ItemIndexMap.TryGetValue(original.Test, out var testIndex))
             {
-                _test_ItemValue = (ItemValue<bool>)ItemValues[Test_index];
+                _test_ItemValue = (ItemValue<bool>)ItemValues[testIndex];
             }
-            if (ItemIndexMap.TryGetValue(original.Write, out var Write_index))
+            if (ItemIndexMap.TryGetValue(original.Write, out var writeIndex))
             {
-                _write_ItemValue = (ItemValue<bool>)ItemValues[Write_index];
+                _write_ItemValue = (ItemValue<bool>)ItemValues[writeIndex];
             }
-            if (ItemIndexMap.TryGetValue(original.Compare, out var Compare_index))
+            if (ItemIndexMap.TryGetValue(original.Compare, out var compareIndex))
             {
-                _compare_ItemValue = (ItemValue<CompareFunction>)ItemValues[Compare_index];
+                _compare_ItemValue = (ItemValue<CompareFunction>)ItemValues[compareIndex];
             }
-            if (ItemIndexMap.TryGetValue(original.StencilFront, out var StencilFront_index))
+            if (ItemIndexMap.TryGetValue(original.StencilFront, out var stencilFrontIndex))
             {
-                _stencilFront_ItemValue = (ItemValue<StencilFaceState>)ItemValues[StencilFront_index];
+                _stencilFront_ItemValue = (ItemValue<StencilFaceState>)ItemValues[stencilFrontIndex];
             }
-            if (ItemIndexMap.TryGetValue(original.StencilBack, out var StencilBack_index))
+            if (ItemIndexMap.TryGetValue(original.StencilBack, out var stencilBackIndex))
             {
-                _stencilBack_ItemValue = (ItemValue<StencilFaceState>)ItemValues[StencilBack_index];
+                _stencilBack_ItemValue = (ItemValue<StencilFaceState>)ItemValues[stencilBackIndex];
             }
         }
 

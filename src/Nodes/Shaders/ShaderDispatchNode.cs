@@ -96,7 +96,7 @@ public class ShaderDispatchNode : ShaderDynamicNode
     public new class Resource : ShaderDynamicNode.Resource
     {
         private ShaderDispatchMode _mode;
-        private ItemValue<ShaderPassConfiguration>? OutputItemValue;
+        private ItemValue<ShaderPassConfiguration>? _output_ItemValue;
 
         public override void Update(GraphCompositionContext context)
         {
@@ -134,7 +134,7 @@ public class ShaderDispatchNode : ShaderDynamicNode
 
         public ShaderDispatchMode Mode { get => _mode; set => _mode = value; }
 
-        public ShaderPassConfiguration? Output { get => OutputItemValue?.Value; set { if (OutputItemValue is not null) OutputItemValue.Value = value!; } }
+        public ShaderPassConfiguration? Output { get => _output_ItemValue?.Value; set { if (_output_ItemValue is not null) _output_ItemValue.Value = value!; } }
 
         public new ShaderDispatchNode GetOriginal() => (ShaderDispatchNode)base.GetOriginal();
         public new ShaderDispatchNode RequireOriginal() => (ShaderDispatchNode)base.RequireOriginal();
@@ -142,7 +142,7 @@ public class ShaderDispatchNode : ShaderDynamicNode
         {
             base.BindNodePortValues();
             var node = RequireOriginal();
-            if (ItemIndexMap.TryGetValue(node.Output, out int outputIndex)) OutputItemValue = (ItemValue<ShaderPassConfiguration>)ItemValues[outputIndex];
+            if (ItemIndexMap.TryGetValue(node.Output, out int outputIndex)) _output_ItemValue = (ItemValue<ShaderPassConfiguration>)ItemValues[outputIndex];
         }
         public override void Reconcile(EngineObject obj, Galvolia.Composition.CompositionContext context, ref bool versionBumped)
         {

@@ -114,7 +114,7 @@ public class ShaderDrawNode : ShaderDynamicNode
     public new class Resource : ShaderDynamicNode.Resource
     {
         private ShaderDrawMode _mode;
-        private ItemValue<ShaderPassConfiguration>? OutputItemValue;
+        private ItemValue<ShaderPassConfiguration>? _output_ItemValue;
 
         public override void Update(GraphCompositionContext context)
         {
@@ -171,7 +171,7 @@ public class ShaderDrawNode : ShaderDynamicNode
         /// <summary>
         /// Writes are dropped when the Output port had no item value to bind.
         /// </summary>
-        public ShaderPassConfiguration? Output { get => OutputItemValue?.Value; set { if (OutputItemValue is not null) OutputItemValue.Value = value!; } }
+        public ShaderPassConfiguration? Output { get => _output_ItemValue?.Value; set { if (_output_ItemValue is not null) _output_ItemValue.Value = value!; } }
 
         public new ShaderDrawNode GetOriginal() => (ShaderDrawNode)base.GetOriginal();
         public new ShaderDrawNode RequireOriginal() => (ShaderDrawNode)base.RequireOriginal();
@@ -179,7 +179,7 @@ public class ShaderDrawNode : ShaderDynamicNode
         {
             base.BindNodePortValues();
             var node = RequireOriginal();
-            if (ItemIndexMap.TryGetValue(node.Output, out int outputIndex)) OutputItemValue = (ItemValue<ShaderPassConfiguration>)ItemValues[outputIndex];
+            if (ItemIndexMap.TryGetValue(node.Output, out int outputIndex)) _output_ItemValue = (ItemValue<ShaderPassConfiguration>)ItemValues[outputIndex];
         }
         public override void Reconcile(EngineObject obj, Galvolia.Composition.CompositionContext context, ref bool versionBumped)
         {

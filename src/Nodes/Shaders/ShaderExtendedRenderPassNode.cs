@@ -3,7 +3,6 @@ using Galvolia.Composition;
 using Galvolia.Engine;
 using Galvolia.Graphics.Backend;
 using Galvolia.Graphics.Shaders;
-using Galvolia.Validation;
 
 namespace Galvolia.NodeGraph.Nodes.Shaders;
 
@@ -86,23 +85,23 @@ public class ShaderExtendedRenderPassNode : ShaderGraphicsPassNode
 
     [DataType("Code")]
     [Display(Name = "Vertex")]
-    public IProperty<string> Vertex { get; } = new ValueOnlyProperty<string>(ShaderRenderPassNode.DefaultVertexCode, (IValidator<string>?)null);
+    public IProperty<string> Vertex { get; } = new ValueOnlyProperty<string>(ShaderRenderPassNode.DefaultVertexCode);
 
     [DataType("Code")]
     [Display(Name = "Tessellation control")]
-    public IProperty<string> TessellationControl { get; } = new ValueOnlyProperty<string>(DefaultTessellationControlCode, (IValidator<string>?)null);
+    public IProperty<string> TessellationControl { get; } = new ValueOnlyProperty<string>(DefaultTessellationControlCode);
 
     [DataType("Code")]
     [Display(Name = "Tessellation evaluation")]
-    public IProperty<string> TessellationEvaluation { get; } = new ValueOnlyProperty<string>(DefaultTessellationEvaluationCode, (IValidator<string>?)null);
+    public IProperty<string> TessellationEvaluation { get; } = new ValueOnlyProperty<string>(DefaultTessellationEvaluationCode);
 
     [DataType("Code")]
     [Display(Name = "Geometry")]
-    public IProperty<string> Geometry { get; } = new ValueOnlyProperty<string>(DefaultGeometryCode, (IValidator<string>?)null);
+    public IProperty<string> Geometry { get; } = new ValueOnlyProperty<string>(DefaultGeometryCode);
 
     [DataType("Code")]
     [Display(Name = "Fragment")]
-    public IProperty<string> Fragment { get; } = new ValueOnlyProperty<string>(ShaderFullscreenPassNode.DefaultCode, (IValidator<string>?)null);
+    public IProperty<string> Fragment { get; } = new ValueOnlyProperty<string>(ShaderFullscreenPassNode.DefaultCode);
 
     /// <summary>
     /// A blank or whitespace name falls back to "Render".

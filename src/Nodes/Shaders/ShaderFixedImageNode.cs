@@ -201,23 +201,23 @@ public class ShaderFixedImageNode : ShaderImageProducerNode
             // Runs after the base, which supplies ItemIndexMap and ItemValues. A port missing from
             // the map leaves its field null.
             base.BindNodePortValues();
-            ShaderFixedImageNode __original = RequireOriginal();
-            if (ItemIndexMap.TryGetValue(__original.Output, out var Output_index))
-                _output_ItemValue = (ItemValue<ShaderGraphValue<ShaderImage>>)ItemValues[Output_index];
-            if (ItemIndexMap.TryGetValue(__original.Kind, out var Kind_index))
-                _kind_ItemValue = (ItemValue<ImageKind>)ItemValues[Kind_index];
-            if (ItemIndexMap.TryGetValue(__original.Width, out var Width_index))
-                _width_ItemValue = (ItemValue<int>)ItemValues[Width_index];
-            if (ItemIndexMap.TryGetValue(__original.Height, out var Height_index))
-                _height_ItemValue = (ItemValue<int>)ItemValues[Height_index];
-            if (ItemIndexMap.TryGetValue(__original.Depth, out var Depth_index))
-                _depth_ItemValue = (ItemValue<int>)ItemValues[Depth_index];
-            if (ItemIndexMap.TryGetValue(__original.ArrayLayers, out var ArrayLayers_index))
-                _arrayLayers_ItemValue = (ItemValue<int>)ItemValues[ArrayLayers_index];
-            if (ItemIndexMap.TryGetValue(__original.MipLevels, out var MipLevels_index))
-                _mipLevels_ItemValue = (ItemValue<int>)ItemValues[MipLevels_index];
-            if (ItemIndexMap.TryGetValue(__original.Format, out var Format_index))
-                _format_ItemValue = (ItemValue<TextureFormat>)ItemValues[Format_index];
+            ShaderFixedImageNode original = RequireOriginal();
+            if (ItemIndexMap.TryGetValue(original.Output, out var outputIndex))
+                _output_ItemValue = (ItemValue<ShaderGraphValue<ShaderImage>>)ItemValues[outputIndex];
+            if (ItemIndexMap.TryGetValue(original.Kind, out var kindIndex))
+                _kind_ItemValue = (ItemValue<ImageKind>)ItemValues[kindIndex];
+            if (ItemIndexMap.TryGetValue(original.Width, out var widthIndex))
+                _width_ItemValue = (ItemValue<int>)ItemValues[widthIndex];
+            if (ItemIndexMap.TryGetValue(original.Height, out var heightIndex))
+                _height_ItemValue = (ItemValue<int>)ItemValues[heightIndex];
+            if (ItemIndexMap.TryGetValue(original.Depth, out var depthIndex))
+                _depth_ItemValue = (ItemValue<int>)ItemValues[depthIndex];
+            if (ItemIndexMap.TryGetValue(original.ArrayLayers, out var arrayLayersIndex))
+                _arrayLayers_ItemValue = (ItemValue<int>)ItemValues[arrayLayersIndex];
+            if (ItemIndexMap.TryGetValue(original.MipLevels, out var mipLevelsIndex))
+                _mipLevels_ItemValue = (ItemValue<int>)ItemValues[mipLevelsIndex];
+            if (ItemIndexMap.TryGetValue(original.Format, out var formatIndex))
+                _format_ItemValue = (ItemValue<TextureFormat>)ItemValues[formatIndex];
         }
 
         public override void Reconcile(EngineObject obj, CompositionContext context, ref bool versionBumped)

@@ -5,7 +5,6 @@ using Galvolia.Engine;
 using Galvolia.Graphics.Backend;
 using Galvolia.Graphics.Shaders;
 using Galvolia.Language;
-using Galvolia.Validation;
 
 namespace Galvolia.NodeGraph.Nodes.Shaders;
 
@@ -39,7 +38,7 @@ public class ShaderFullscreenPassNode : ShaderGraphicsPassNode
 
     [DataType("Code")]
     [Display(Name = nameof(NodeGraphStrings.ShaderPort_Code), ResourceType = typeof(NodeGraphStrings))]
-    public IProperty<string> Code { get; } = new ValueOnlyProperty<string>(DefaultCode, (IValidator<string>?)null);
+    public IProperty<string> Code { get; } = new ValueOnlyProperty<string>(DefaultCode);
 
     /// <summary>
     /// A blank or whitespace name falls back to "Fullscreen".

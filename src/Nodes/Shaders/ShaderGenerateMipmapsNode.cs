@@ -124,12 +124,12 @@ public class ShaderGenerateMipmapsNode : ShaderImageProducerNode
             base.BindNodePortValues();
             var original = RequireOriginal();
 
-            if (ItemIndexMap.TryGetValue(original.Output, out int output_itemIdx))
-                _output_ItemValue = (Galvolia.NodeGraph.Composition.ItemValue<ShaderGraphValue<ShaderImage>>)ItemValues[output_itemIdx];
-            if (ItemIndexMap.TryGetValue(original.Image, out int image_itemIdx))
-                _image_ItemValue = (Galvolia.NodeGraph.Composition.ItemValue<ShaderGraphValue<ShaderImage>>)ItemValues[image_itemIdx];
-            if (ItemIndexMap.TryGetValue(original.Filter, out int filter_itemIdx))
-                _filter_ItemValue = (Galvolia.NodeGraph.Composition.ItemValue<SamplerFilter>)ItemValues[filter_itemIdx];
+            if (ItemIndexMap.TryGetValue(original.Output, out int outputIndex))
+                _output_ItemValue = (Galvolia.NodeGraph.Composition.ItemValue<ShaderGraphValue<ShaderImage>>)ItemValues[outputIndex];
+            if (ItemIndexMap.TryGetValue(original.Image, out int imageIndex))
+                _image_ItemValue = (Galvolia.NodeGraph.Composition.ItemValue<ShaderGraphValue<ShaderImage>>)ItemValues[imageIndex];
+            if (ItemIndexMap.TryGetValue(original.Filter, out int filterIndex))
+                _filter_ItemValue = (Galvolia.NodeGraph.Composition.ItemValue<SamplerFilter>)ItemValues[filterIndex];
         }
 
         public override void Reconcile(Galvolia.Engine.EngineObject obj, Galvolia.Composition.CompositionContext context, ref bool versionBumped)

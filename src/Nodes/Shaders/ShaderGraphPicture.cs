@@ -16,7 +16,7 @@ internal sealed class ShaderGraphPicture : IWirePicture, IDisposable
     private ShaderGraphRenderNode? _renderNode;
     private Exception? _recordingFailure;
     private string? _executionError;
-    private IShaderPictureOwner? _explainer;
+    private IShaderPictureOwner? _pictureOwner;
     private bool _disposed;
 
     public RenderNode? RenderNode => _renderNode;
@@ -27,7 +27,7 @@ internal sealed class ShaderGraphPicture : IWirePicture, IDisposable
         ShaderGraphValue<ShaderImage> image, GraphNode owner, INodeMember output,
         GraphCompositionContext context)
     {
-        IShaderPictureOwner? explainer = FindExplainer(owner, output);
+        IShaderPictureOwner? pictureOwner = FindPictureOwner(owner, output);
 
         ShaderGraphDescription? description = null;
         RenderNode? root = null;
@@ -63,7 +63,7 @@ internal sealed class ShaderGraphPicture : IWirePicture, IDisposable
             _executionError = null;
         }
 
-        Report(explainer);
+        Report(pictureOwner);
 
         if (!recorded)
         {
@@ -94,12 +94,12 @@ internal sealed class ShaderGraphPicture : IWirePicture, IDisposable
         lock (_reportGate)
         {
             _executionError = failure?.Message;
-            Report(_explainer);
+            Report(_pictureOwner);
         }
     }
 
     // Execution errors may be reported from another thread, so reporting and disposal are serialised.
-    private void Report(IShaderPictureOwner? explainer)
+    private void Report(IShaderPictureOwner? pictureOwner)
     {
         lock (_reportGate)
         {
@@ -110,11 +110,11 @@ internal sealed class ShaderGraphPicture : IWirePicture, IDisposable
 
             // When the owner changes, the old owner is withdrawn first so a stale message does not
             // stay on it.
-            if (!ReferenceEquals(_explainer, explainer))
+            if (!ReferenceEquals(_pictureOwner, pictureOwner))
             {
-                _explainer?.WithdrawPictureFailure(this);
+                _pictureOwner?.WithdrawPictureFailure(this);
             }
-            _explainer = explainer;
+            _pictureOwner = pictureOwner;
 
             // A ShaderPassFailureException yields no message here. Any other recording failure
             // takes precedence over an execution error.
@@ -122,17 +122,17 @@ internal sealed class ShaderGraphPicture : IWirePicture, IDisposable
                 ? null
                 : _recordingFailure?.Message ?? _executionError;
 
-            if (explainer is null)
+            if (pictureOwner is null)
             {
                 return;
             }
 
-            explainer.ReportPictureFailure(this, message);
+            pictureOwner.ReportPictureFailure(this, message);
         }
     }
 
     // Descends through group interiors to the node that produces the shader chain itself.
-    private static IShaderPictureOwner? FindExplainer(GraphNode node, INodeMember output)
+    private static IShaderPictureOwner? FindPictureOwner(GraphNode node, INodeMember output)
     {
         // Returns null on reaching a node that is neither an owner nor a group, or a group with no
         // inner source for the output.
@@ -155,8 +155,8 @@ internal sealed class ShaderGraphPicture : IWirePicture, IDisposable
         lock (_reportGate)
         {
             _disposed = true;
-            _explainer?.WithdrawPictureFailure(this);
-            _explainer = null;
+            _pictureOwner?.WithdrawPictureFailure(this);
+            _pictureOwner = null;
         }
 
         // Render resources are released outside the lock.

@@ -82,11 +82,11 @@ public abstract class ShaderGraphicsPassNode : ShaderPassNode
             var original = RequireOriginal();
             // When the port has no index, the field stays null and Format keeps its unbound
             // behaviour.
-            if (ItemIndexMap.TryGetValue(original.Format, out int _formatIndex))
+            if (ItemIndexMap.TryGetValue(original.Format, out int formatIndex))
             {
                 // Assumes the item at that index holds a TextureFormat. Any other item type throws
                 // InvalidCastException.
-                _format_ItemValue = (ItemValue<TextureFormat>)ItemValues[_formatIndex];
+                _format_ItemValue = (ItemValue<TextureFormat>)ItemValues[formatIndex];
             }
         }
 

@@ -192,19 +192,19 @@ public class ShaderImageNode : ShaderImageProducerNode
             // Runs after the base, which supplies ItemIndexMap and ItemValues. A port missing from
             // the map leaves its field null.
             base.BindNodePortValues();
-            ShaderImageNode __original = RequireOriginal();
-            if (ItemIndexMap.TryGetValue(__original.Output, out var Output_index))
-                _output_ItemValue = (ItemValue<ShaderGraphValue<ShaderImage>>)ItemValues[Output_index];
-            if (ItemIndexMap.TryGetValue(__original.Like, out var Like_index))
-                _like_ItemValue = (ItemValue<ShaderGraphValue<ShaderImage>>)ItemValues[Like_index];
-            if (ItemIndexMap.TryGetValue(__original.Bounds, out var Bounds_index))
-                _bounds_ItemValue = (ItemValue<Rect>)ItemValues[Bounds_index];
-            if (ItemIndexMap.TryGetValue(__original.Format, out var Format_index))
-                _format_ItemValue = (ItemValue<TextureFormat>)ItemValues[Format_index];
-            if (ItemIndexMap.TryGetValue(__original.Padding, out var Padding_index))
-                _padding_ItemValue = (ItemValue<float>)ItemValues[Padding_index];
-            if (ItemIndexMap.TryGetValue(__original.ResolutionScale, out var ResolutionScale_index))
-                _resolutionScale_ItemValue = (ItemValue<float>)ItemValues[ResolutionScale_index];
+            ShaderImageNode original = RequireOriginal();
+            if (ItemIndexMap.TryGetValue(original.Output, out var outputIndex))
+                _output_ItemValue = (ItemValue<ShaderGraphValue<ShaderImage>>)ItemValues[outputIndex];
+            if (ItemIndexMap.TryGetValue(original.Like, out var likeIndex))
+                _like_ItemValue = (ItemValue<ShaderGraphValue<ShaderImage>>)ItemValues[likeIndex];
+            if (ItemIndexMap.TryGetValue(original.Bounds, out var boundsIndex))
+                _bounds_ItemValue = (ItemValue<Rect>)ItemValues[boundsIndex];
+            if (ItemIndexMap.TryGetValue(original.Format, out var formatIndex))
+                _format_ItemValue = (ItemValue<TextureFormat>)ItemValues[formatIndex];
+            if (ItemIndexMap.TryGetValue(original.Padding, out var paddingIndex))
+                _padding_ItemValue = (ItemValue<float>)ItemValues[paddingIndex];
+            if (ItemIndexMap.TryGetValue(original.ResolutionScale, out var resolutionScaleIndex))
+                _resolutionScale_ItemValue = (ItemValue<float>)ItemValues[resolutionScaleIndex];
         }
 
         public override void Reconcile(EngineObject obj, CompositionContext context, ref bool versionBumped)

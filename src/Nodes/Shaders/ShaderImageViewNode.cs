@@ -193,21 +193,21 @@ public class ShaderImageViewNode : ShaderImageProducerNode
             // Runs after the base, which supplies ItemIndexMap and ItemValues. A port missing from
             // the map leaves its field null.
             base.BindNodePortValues();
-            ShaderImageViewNode __original = RequireOriginal();
-            if (ItemIndexMap.TryGetValue(__original.Output, out var Output_index))
-                _output_ItemValue = (ItemValue<ShaderGraphValue<ShaderImage>>)ItemValues[Output_index];
-            if (ItemIndexMap.TryGetValue(__original.Image, out var Image_index))
-                _image_ItemValue = (ItemValue<ShaderGraphValue<ShaderImage>>)ItemValues[Image_index];
-            if (ItemIndexMap.TryGetValue(__original.Kind, out var Kind_index))
-                _kind_ItemValue = (ItemValue<ImageKind>)ItemValues[Kind_index];
-            if (ItemIndexMap.TryGetValue(__original.BaseMip, out var BaseMip_index))
-                _baseMip_ItemValue = (ItemValue<int>)ItemValues[BaseMip_index];
-            if (ItemIndexMap.TryGetValue(__original.MipLevels, out var MipLevels_index))
-                _mipLevels_ItemValue = (ItemValue<int>)ItemValues[MipLevels_index];
-            if (ItemIndexMap.TryGetValue(__original.BaseLayer, out var BaseLayer_index))
-                _baseLayer_ItemValue = (ItemValue<int>)ItemValues[BaseLayer_index];
-            if (ItemIndexMap.TryGetValue(__original.ArrayLayers, out var ArrayLayers_index))
-                _arrayLayers_ItemValue = (ItemValue<int>)ItemValues[ArrayLayers_index];
+            ShaderImageViewNode original = RequireOriginal();
+            if (ItemIndexMap.TryGetValue(original.Output, out var outputIndex))
+                _output_ItemValue = (ItemValue<ShaderGraphValue<ShaderImage>>)ItemValues[outputIndex];
+            if (ItemIndexMap.TryGetValue(original.Image, out var imageIndex))
+                _image_ItemValue = (ItemValue<ShaderGraphValue<ShaderImage>>)ItemValues[imageIndex];
+            if (ItemIndexMap.TryGetValue(original.Kind, out var kindIndex))
+                _kind_ItemValue = (ItemValue<ImageKind>)ItemValues[kindIndex];
+            if (ItemIndexMap.TryGetValue(original.BaseMip, out var baseMipIndex))
+                _baseMip_ItemValue = (ItemValue<int>)ItemValues[baseMipIndex];
+            if (ItemIndexMap.TryGetValue(original.MipLevels, out var mipLevelsIndex))
+                _mipLevels_ItemValue = (ItemValue<int>)ItemValues[mipLevelsIndex];
+            if (ItemIndexMap.TryGetValue(original.BaseLayer, out var baseLayerIndex))
+                _baseLayer_ItemValue = (ItemValue<int>)ItemValues[baseLayerIndex];
+            if (ItemIndexMap.TryGetValue(original.ArrayLayers, out var arrayLayersIndex))
+                _arrayLayers_ItemValue = (ItemValue<int>)ItemValues[arrayLayersIndex];
         }
 
         public override void Reconcile(EngineObject obj, CompositionContext context, ref bool versionBumped)

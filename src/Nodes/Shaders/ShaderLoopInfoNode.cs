@@ -32,11 +32,11 @@ public class ShaderLoopInfoNode : GraphNode
     public override Resource ToResource(CompositionContext context)
     {
         Resource resource = new();
-        bool _ = true;
+        bool versionBumped = true;
 
         try
         {
-            resource.Reconcile(this, context, ref _);
+            resource.Reconcile(this, context, ref versionBumped);
             return resource;
         }
         catch
@@ -135,24 +135,24 @@ public class ShaderLoopInfoNode : GraphNode
         {
             base.BindNodePortValues();
             ShaderLoopInfoNode original = RequireOriginal();
-            if (ItemIndexMap.TryGetValue(original.Index, out int index1))
+            if (ItemIndexMap.TryGetValue(original.Index, out int indexIndex))
             {
-                _index_ItemValue = (ItemValue<int>)ItemValues[index1];
+                _index_ItemValue = (ItemValue<int>)ItemValues[indexIndex];
             }
 
-            if (ItemIndexMap.TryGetValue(original.Count, out int index2))
+            if (ItemIndexMap.TryGetValue(original.Count, out int countIndex))
             {
-                _count_ItemValue = (ItemValue<int>)ItemValues[index2];
+                _count_ItemValue = (ItemValue<int>)ItemValues[countIndex];
             }
 
-            if (ItemIndexMap.TryGetValue(original.Time, out int index3))
+            if (ItemIndexMap.TryGetValue(original.Time, out int timeIndex))
             {
-                _time_ItemValue = (ItemValue<float>)ItemValues[index3];
+                _time_ItemValue = (ItemValue<float>)ItemValues[timeIndex];
             }
 
-            if (ItemIndexMap.TryGetValue(original.Delta, out int index4))
+            if (ItemIndexMap.TryGetValue(original.Delta, out int deltaIndex))
             {
-                _delta_ItemValue = (ItemValue<float>)ItemValues[index4];
+                _delta_ItemValue = (ItemValue<float>)ItemValues[deltaIndex];
             }
         }
 

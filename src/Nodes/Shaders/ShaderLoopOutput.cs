@@ -54,11 +54,11 @@ public class ShaderLoopOutput : GroupOutput
     public override Resource ToResource(CompositionContext context)
     {
         Resource resource = new();
-        bool _ = true;
+        bool versionBumped = true;
 
         try
         {
-            resource.Reconcile(this, context, ref _);
+            resource.Reconcile(this, context, ref versionBumped);
             return resource;
         }
         catch

@@ -16,9 +16,9 @@ public abstract partial class ShaderPassNode
     private protected IProperty<string> ScanCode(IProperty<string> code, string name)
     {
         Attribute[] attributes = [new DataTypeAttribute("Code"), ShaderPortDisplays.Get(name)];
-        ((IProperty)code).SetValidator(((IProperty)code).CreateValidator(attributes));
-        ((IProperty)code).SetAttributes(name, attributes);
-        ((IProperty)code).SetOwnerObject(this);
+        code.SetValidator(code.CreateValidator(attributes));
+        code.SetAttributes(name, attributes);
+        code.SetOwnerObject(this);
         return code;
     }
 

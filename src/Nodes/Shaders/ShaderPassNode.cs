@@ -164,7 +164,7 @@ public abstract partial class ShaderPassNode : ShaderDynamicNode, IShaderPicture
 				foreach (var member in descriptor.Members)
 					inputs.Add(MemberPort(descriptor.Name, member));
 			}
-			else if ((descriptor.Access.HasFlag(ResourceAccess.Write)))
+			else if (descriptor.Access.HasFlag(ResourceAccess.Write))
 			{
 				outputs.Add(new ShaderPortSpec(
 					OutputPrefix + descriptor.Name, type, true, Label(descriptor.Name)));

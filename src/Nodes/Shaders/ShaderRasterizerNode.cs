@@ -84,11 +84,7 @@ public class ShaderRasterizerNode : GraphNode
             var topology = Topology;
             var cull = Cull;
             var front = Front;
-            var control = PatchControlPoints;
-            PrimitiveTopology topologyValue = topology;
-            CullMode cullValue = cull;
-            FrontFace frontValue = front;
-            int controlPoints = control;
+            var controlPoints = PatchControlPoints;
 
             // The recording argument is unused because there is nothing to resolve. All state is
             // applied by the inner delegate.
@@ -96,14 +92,14 @@ public class ShaderRasterizerNode : GraphNode
             {
                 return recorded =>
                 {
-                    recorded.Pass.Topology(topologyValue);
+                    recorded.Pass.Topology(topology);
                     // Winding is passed along with the cull mode because it decides which faces
                     // count as front when culling.
-                    recorded.Pass.Cull(cullValue, frontValue);
+                    recorded.Pass.Cull(cull, front);
 
                     // The patch size is applied only for PatchList. For any other topology the
                     // PatchControlPoints input is ignored.
-                    if (topologyValue == PrimitiveTopology.PatchList)
+                    if (topology == PrimitiveTopology.PatchList)
                     {
                         recorded.Pass.PatchControlPoints(controlPoints);
                     }
@@ -113,7 +109,7 @@ public class ShaderRasterizerNode : GraphNode
 
         public ShaderPassConfiguration? Output
         {
-            get => _output_ItemValue?.Value ?? null;
+            get => _output_ItemValue?.Value;
             set
             {
                 if (_output_ItemValue != null)
@@ -178,25 +174,25 @@ public class ShaderRasterizerNode : GraphNode
         {
             base.BindNodePortValues();
             var original = RequireOriginal();
-            if (ItemIndexMap.TryGetValue(original.Output, out var Output_index))
+            if (ItemIndexMap.TryGetValue(original.Output, out var outputIndex))
             {
-                _output_ItemValue = (ItemValue<ShaderPassConfiguration>)ItemValues[Output_index];
+                _output_ItemValue = (ItemValue<ShaderPassConfiguration>)ItemValues[outputIndex];
             }
-            if (ItemIndexMap.TryGetValue(original.Topology, out var Topology_index))
+            if (ItemIndexMap.TryGetValue(original.Topology, out var topologyIndex))
             {
-                _topology_ItemValue = (ItemValue<PrimitiveTopology>)ItemValues[Topology_index];
+                _topology_ItemValue = (ItemValue<PrimitiveTopology>)ItemValues[topologyIndex];
             }
-            if (ItemIndexMap.TryGetValue(original.Cull, out var Cull_index))
+            if (ItemIndexMap.TryGetValue(original.Cull, out var cullIndex))
             {
-                _cull_ItemValue = (ItemValue<CullMode>)ItemValues[Cull_index];
+                _cull_ItemValue = (ItemValue<CullMode>)ItemValues[cullIndex];
             }
-            if (ItemIndexMap.TryGetValue(original.Front, out var Front_index))
+            if (ItemIndexMap.TryGetValue(original.Front, out var frontIndex))
             {
-                _front_ItemValue = (ItemValue<FrontFace>)ItemValues[Front_index];
+                _front_ItemValue = (ItemValue<FrontFace>)ItemValues[frontIndex];
             }
-            if (ItemIndexMap.TryGetValue(original.PatchControlPoints, out var PatchControlPoints_index))
+            if (ItemIndexMap.TryGetValue(original.PatchControlPoints, out var patchControlPointsIndex))
             {
-                _patchControlPoints_ItemValue = (ItemValue<int>)ItemValues[PatchControlPoints_index];
+                _patchControlPoints_ItemValue = (ItemValue<int>)ItemValues[patchControlPointsIndex];
             }
         }
 

@@ -3,7 +3,6 @@ using Galvolia.Composition;
 using Galvolia.Engine;
 using Galvolia.Graphics.Backend;
 using Galvolia.Graphics.Shaders;
-using Galvolia.Validation;
 
 namespace Galvolia.NodeGraph.Nodes.Shaders;
 
@@ -39,12 +38,12 @@ public class ShaderRenderPassNode : ShaderGraphicsPassNode
 
     [DataType("Code")]
     [Display(Name = "Vertex")]
-    public IProperty<string> Vertex { get; } = new ValueOnlyProperty<string>(DefaultVertexCode, (IValidator<string>?)null);
+    public IProperty<string> Vertex { get; } = new ValueOnlyProperty<string>(DefaultVertexCode);
 
     // The fullscreen pass's default fragment code reads the uv the default vertex code writes.
     [DataType("Code")]
     [Display(Name = "Fragment")]
-    public IProperty<string> Fragment { get; } = new ValueOnlyProperty<string>(ShaderFullscreenPassNode.DefaultCode, (IValidator<string>?)null);
+    public IProperty<string> Fragment { get; } = new ValueOnlyProperty<string>(ShaderFullscreenPassNode.DefaultCode);
 
     /// <summary>
     /// A blank or whitespace name falls back to "Render".

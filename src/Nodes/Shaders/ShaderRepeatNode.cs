@@ -31,14 +31,14 @@ public class ShaderRepeatNode : ShaderLoopNode
     public override Resource ToResource(CompositionContext context)
     {
         Resource resource = new();
-        bool _ = true;
+        bool versionBumped = true;
 
         try
         {
             // The version-bump flag from the first reconcile is discarded. If reconcile throws,
             // the resource is disposed before the exception is rethrown, so no half-built resource
             // escapes.
-            resource.Reconcile(this, context, ref _);
+            resource.Reconcile(this, context, ref versionBumped);
             return resource;
         }
         catch
@@ -112,9 +112,9 @@ public class ShaderRepeatNode : ShaderLoopNode
         {
             base.BindNodePortValues();
             ShaderRepeatNode original = RequireOriginal();
-            if (ItemIndexMap.TryGetValue(original.Count, out int index1))
+            if (ItemIndexMap.TryGetValue(original.Count, out int countIndex))
             {
-                _count_ItemValue = (ItemValue<int>)ItemValues[index1];
+                _count_ItemValue = (ItemValue<int>)ItemValues[countIndex];
             }
         }
 

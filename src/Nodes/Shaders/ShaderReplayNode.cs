@@ -34,11 +34,11 @@ public class ShaderReplayNode : ShaderLoopNode
     public override Resource ToResource(CompositionContext context)
     {
         Resource resource = new();
-        bool _ = true;
+        bool versionBumped = true;
 
         try
         {
-            resource.Reconcile(this, context, ref _);
+            resource.Reconcile(this, context, ref versionBumped);
             return resource;
         }
         catch
@@ -75,8 +75,8 @@ public class ShaderReplayNode : ShaderLoopNode
                 // A Time input that converts to double overrides the clip-relative time. Strings
                 // are read with the invariant culture, so "1.5" means 1.5 s in any locale. A null
                 // or non-convertible Time falls back to seconds since the node's start.
-                currentTime = Time is IConvertible change
-                    ? change.ToDouble(System.Globalization.CultureInfo.InvariantCulture)
+                currentTime = Time is IConvertible convertible
+                    ? convertible.ToDouble(System.Globalization.CultureInfo.InvariantCulture)
                     : (context.Time - RequireOriginal().Start).ToSeconds();
             }
             catch (Exception ex) when (ex is FormatException or InvalidCastException or OverflowException)
@@ -188,19 +188,19 @@ public class ShaderReplayNode : ShaderLoopNode
         {
             base.BindNodePortValues();
             ShaderReplayNode original = RequireOriginal();
-            if (ItemIndexMap.TryGetValue(original.Time, out int index1))
+            if (ItemIndexMap.TryGetValue(original.Time, out int timeIndex))
             {
-                _time_ItemValue = (ItemValue<object?>)ItemValues[index1];
+                _time_ItemValue = (ItemValue<object?>)ItemValues[timeIndex];
             }
 
-            if (ItemIndexMap.TryGetValue(original.StepsPerSecond, out int index2))
+            if (ItemIndexMap.TryGetValue(original.StepsPerSecond, out int stepsPerSecondIndex))
             {
-                _stepsPerSecond_ItemValue = (ItemValue<double>)ItemValues[index2];
+                _stepsPerSecond_ItemValue = (ItemValue<double>)ItemValues[stepsPerSecondIndex];
             }
 
-            if (ItemIndexMap.TryGetValue(original.ResetTime, out int index3))
+            if (ItemIndexMap.TryGetValue(original.ResetTime, out int resetTimeIndex))
             {
-                _resetTime_ItemValue = (ItemValue<double>)ItemValues[index3];
+                _resetTime_ItemValue = (ItemValue<double>)ItemValues[resetTimeIndex];
             }
         }
 

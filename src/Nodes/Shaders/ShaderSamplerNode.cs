@@ -80,7 +80,7 @@ public class ShaderSamplerNode : ShaderImageProducerNode
 
     public new class Resource : ShaderImageProducerNode.Resource
     {
-        private ItemValue<ShaderGraphValue<ShaderImage>>? OutputItemValue;
+        private ItemValue<ShaderGraphValue<ShaderImage>>? _output_ItemValue;
         private ItemValue<ShaderGraphValue<ShaderImage>>? ImageItemValue;
         private ItemValue<SamplerFilter>? MinFilterItemValue;
         private ItemValue<SamplerFilter>? MagFilterItemValue;
@@ -114,7 +114,7 @@ public class ShaderSamplerNode : ShaderImageProducerNode
                 (source as ShaderSampledImageValue)?.Region);
         }
 
-        public ShaderGraphValue<ShaderImage> Output { get => OutputItemValue?.Value; set { if (OutputItemValue is not null) OutputItemValue.Value = value!; } }
+        public ShaderGraphValue<ShaderImage> Output { get => _output_ItemValue?.Value; set { if (_output_ItemValue is not null) _output_ItemValue.Value = value!; } }
 
         public ShaderGraphValue<ShaderImage> Image { get => ImageItemValue?.Value; set { if (ImageItemValue is not null) ImageItemValue.Value = value!; } }
 
@@ -156,7 +156,7 @@ public class ShaderSamplerNode : ShaderImageProducerNode
             // keep null, so their getters return defaults and their setters do nothing.
             base.BindNodePortValues();
             var node = RequireOriginal();
-            if (ItemIndexMap.TryGetValue(node.Output, out int outputIndex)) OutputItemValue = (ItemValue<ShaderGraphValue<ShaderImage>>)ItemValues[outputIndex];
+            if (ItemIndexMap.TryGetValue(node.Output, out int outputIndex)) _output_ItemValue = (ItemValue<ShaderGraphValue<ShaderImage>>)ItemValues[outputIndex];
             if (ItemIndexMap.TryGetValue(node.Image, out int imageIndex)) ImageItemValue = (ItemValue<ShaderGraphValue<ShaderImage>>)ItemValues[imageIndex];
             if (ItemIndexMap.TryGetValue(node.MinFilter, out int minFilterIndex)) MinFilterItemValue = (ItemValue<SamplerFilter>)ItemValues[minFilterIndex];
             if (ItemIndexMap.TryGetValue(node.MagFilter, out int magFilterIndex)) MagFilterItemValue = (ItemValue<SamplerFilter>)ItemValues[magFilterIndex];

@@ -212,37 +212,37 @@ public class ShaderStencilNode : GraphNode
         {
             base.BindNodePortValues();
             var original = RequireOriginal();
-            if (ItemIndexMap.TryGetValue(original.Output, out var Output_index))
+            if (ItemIndexMap.TryGetValue(original.Output, out var outputIndex))
             {
-                _output_ItemValue = (ItemValue<StencilFaceState>)ItemValues[Output_index];
+                _output_ItemValue = (ItemValue<StencilFaceState>)ItemValues[outputIndex];
             }
-            if (ItemIndexMap.TryGetValue(original.Compare, out var Compare_index))
+            if (ItemIndexMap.TryGetValue(original.Compare, out var compareIndex))
             {
-                _compare_ItemValue = (ItemValue<CompareFunction>)ItemValues[Compare_index];
+                _compare_ItemValue = (ItemValue<CompareFunction>)ItemValues[compareIndex];
             }
-            if (ItemIndexMap.TryGetValue(original.Fail, out var Fail_index))
+            if (ItemIndexMap.TryGetValue(original.Fail, out var failIndex))
             {
-                _fail_ItemValue = (ItemValue<StencilOperation>)ItemValues[Fail_index];
+                _fail_ItemValue = (ItemValue<StencilOperation>)ItemValues[failIndex];
             }
-            if (ItemIndexMap.TryGetValue(original.DepthFail, out var DepthFail_index))
+            if (ItemIndexMap.TryGetValue(original.DepthFail, out var depthFailIndex))
             {
-                _depthFail_ItemValue = (ItemValue<StencilOperation>)ItemValues[DepthFail_index];
+                _depthFail_ItemValue = (ItemValue<StencilOperation>)ItemValues[depthFailIndex];
             }
-            if (ItemIndexMap.TryGetValue(original.Pass, out var Pass_index))
+            if (ItemIndexMap.TryGetValue(original.Pass, out var passIndex))
             {
-                _pass_ItemValue = (ItemValue<StencilOperation>)ItemValues[Pass_index];
+                _pass_ItemValue = (ItemValue<StencilOperation>)ItemValues[passIndex];
             }
-            if (ItemIndexMap.TryGetValue(original.CompareMask, out var CompareMask_index))
+            if (ItemIndexMap.TryGetValue(original.CompareMask, out var compareMaskIndex))
             {
-                _compareMask_ItemValue = (ItemValue<uint>)ItemValues[CompareMask_index];
+                _compareMask_ItemValue = (ItemValue<uint>)ItemValues[compareMaskIndex];
             }
-            if (ItemIndexMap.TryGetValue(original.WriteMask, out var WriteMask_index))
+            if (ItemIndexMap.TryGetValue(original.WriteMask, out var writeMaskIndex))
             {
-                _writeMask_ItemValue = (ItemValue<uint>)ItemValues[WriteMask_index];
+                _writeMask_ItemValue = (ItemValue<uint>)ItemValues[writeMaskIndex];
             }
-            if (ItemIndexMap.TryGetValue(original.Reference, out var Reference_index))
+            if (ItemIndexMap.TryGetValue(original.Reference, out var referenceIndex))
             {
-                _reference_ItemValue = (ItemValue<uint>)ItemValues[Reference_index];
+                _reference_ItemValue = (ItemValue<uint>)ItemValues[referenceIndex];
             }
         }
 
