@@ -23,8 +23,8 @@ public abstract class SeededGenerativeNode : GenerativeNode
         switch (control)
         {
             case GenerativeSeedControl.Increment:
-                // Wraps MaxSeed back to 0 so incrementing never overflows into a negative seed.
-                seed.SetValue(seed.GetValue() == MaxSeed ? 0 : seed.GetValue() + 1);
+                // Wraps MaxSeed back to MinSeed so incrementing never overflows into a negative seed.
+                seed.SetValue(seed.GetValue() == MaxSeed ? MinSeed : seed.GetValue() + 1);
                 break;
             case GenerativeSeedControl.Randomize:
                 // The upper bound is exclusive, so drawn seeds range from 0 to MaxSeed - 1.

@@ -123,7 +123,7 @@ public class GroupNode : GraphNode
     }
 
     private static INodeMember? Find(GraphGroup group, JsonNode? location)
-        => location is JsonArray array && array is [{ } node, { } item]
+        => location is JsonArray and [{ } node, { } item]
            && group.Nodes.ElementAtOrDefault(node.GetValue<int>()) is { } found
             ? found.Items.ElementAtOrDefault(item.GetValue<int>())
             : null;

@@ -19,8 +19,7 @@ public partial class ExpressionNodeGlobals(List<object?> args, double time)
     public T Remap<T>(T value, T fromMin, T fromMax, T toMin, T toMax)
         where T : IFloatingPointIeee754<T>
     {
-        T t = InverseLerp(fromMin, fromMax, value);
-        return Lerp(toMin, toMax, t);
+        return Lerp(toMin, toMax, InverseLerp(fromMin, fromMax, value));
     }
 
     /// <summary>
@@ -29,14 +28,12 @@ public partial class ExpressionNodeGlobals(List<object?> args, double time)
     /// </summary>
     public double Random(int seed)
     {
-        var random = new Random(seed);
-        return random.NextDouble();
+        return new Random(seed).NextDouble();
     }
 
     public double Random(int seed, double min, double max)
     {
-        var random = new Random(seed);
-        return min + random.NextDouble() * (max - min);
+        return min + new Random(seed).NextDouble() * (max - min);
     }
 
     /// <summary>
