@@ -3,7 +3,7 @@ namespace Galvolia.NodeGraph.Composition;
 /// <summary>
 /// Works like a TryGet pattern: received is meaningful only when this returns true.
 /// </summary>
-public delegate bool ItemValueReceiver<T>(IItemValue obj, out T received);
+public delegate bool ItemValueReceiver<T>(IItemValue source, out T received);
 
 /// <summary>
 /// Covariant in T, so an IReadOnlyItemValue&lt;string&gt; can be used where

@@ -223,10 +223,10 @@ public class OutputNode : GraphNode
         var res = new Resource();
         // Starts true because the resource is new. The value Reconcile reports back through the
         // ref is not read here.
-        bool vb = true;
+        bool versionBumped = true;
         try
         {
-            res.Reconcile(this, context, ref vb);
+            res.Reconcile(this, context, ref versionBumped);
             return res;
         }
         catch
@@ -319,10 +319,10 @@ public sealed class RectGeometryNode : GeometryNode<RectGeometry>
     public override Resource ToResource(CompositionContext context)
     {
         var res = new Resource();
-        bool vb = true;
+        bool versionBumped = true;
         try
         {
-            res.Reconcile(this, context, ref vb);
+            res.Reconcile(this, context, ref versionBumped);
             return res;
         }
         catch
@@ -381,10 +381,10 @@ public sealed class RoundedRectGeometryNode : GeometryNode<RoundedRectGeometry>
     public override Resource ToResource(CompositionContext context)
     {
         var res = new Resource();
-        bool vb = true;
+        bool versionBumped = true;
         try
         {
-            res.Reconcile(this, context, ref vb);
+            res.Reconcile(this, context, ref versionBumped);
             return res;
         }
         catch

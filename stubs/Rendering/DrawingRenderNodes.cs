@@ -82,19 +82,19 @@ public sealed class TextBlockRenderNode : RenderNode
             return;
 
         Size size = FontManager.Default.MeasureText(_text, _fontFamily, _fontSize);
-        context.Publish(context.PaintedSource((Text: _text, Size: _fontSize), static (canvas, state, brush, _) =>
+        context.Publish(context.PaintedSource((Text: _text, FontSize: _fontSize), static (canvas, state, brush, _) =>
             {
                 if (brush is null)
                     return;
                 string[] lines = state.Text.Split('\n');
-                float advance = state.Size * FontManager.AdvanceRatio, lineHeight = state.Size * FontManager.LineHeightRatio;
+                float advance = state.FontSize * FontManager.AdvanceRatio, lineHeight = state.FontSize * FontManager.LineHeightRatio;
                 for (int line = 0; line < lines.Length; line++)
                 {
                     for (int column = 0; column < lines[line].Length; column++)
                     {
                         if (char.IsWhiteSpace(lines[line][column]))
                             continue;
-                        var box = new Rect((column + 0.1f) * advance, (line * lineHeight) + (0.3f * state.Size), 0.8f * advance, 0.7f * state.Size);
+                        var box = new Rect((column + 0.1f) * advance, (line * lineHeight) + (0.3f * state.FontSize), 0.8f * advance, 0.7f * state.FontSize);
                         canvas.Fill(box, _ => true, brush.Sampler);
                     }
                 }

@@ -35,13 +35,13 @@ public abstract class DrawingObjectNode<T> : GraphNode
     /// </summary>
     protected void AddPropertyInputs()
         => PropertyInputs = Object.Properties
-            .Select(p => (INodeMember)s_addPropertyInput.MakeGenericMethod(ValueType(p)).Invoke(this, [p])!)
+            .Select(p => (INodeMember)s_addPropertyInput.MakeGenericMethod(PropertyValueType(p)).Invoke(this, [p])!)
             .ToArray();
 
     private InputPort<TValue> AddPropertyInput<TValue>(IProperty property) => AddInput(Object, (IProperty<TValue>)property);
 
     // The T of the IProperty<T> the property implements (PropertyType says less for a list property).
-    private static Type ValueType(IProperty property)
+    private static Type PropertyValueType(IProperty property)
         => property.GetType().GetInterfaces()
             .First(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IProperty<>))
             .GetGenericArguments()[0];

@@ -89,10 +89,10 @@ public sealed class EllipseGeometryNode : GeometryNode<EllipseGeometry>
     public override Resource ToResource(CompositionContext context)
     {
         var res = new Resource();
-        bool vb = true;
+        bool versionBumped = true;
         try
         {
-            res.Reconcile(this, context, ref vb);
+            res.Reconcile(this, context, ref versionBumped);
             return res;
         }
         catch

@@ -49,9 +49,9 @@ public abstract class MatrixNode : GraphNode
         /// </summary>
         public override void Update(GraphCompositionContext context)
         {
-            MatrixNode me = RequireOriginal();
+            MatrixNode original = RequireOriginal();
             Matrix matrix = GetMatrix();
-            if (context.HasConnection(me.Input))
+            if (context.HasConnection(original.Input))
             {
                 Output = matrix * Input;
             }

@@ -68,11 +68,11 @@ public class RandomSingleNode : GraphNode
         {
             // Random.Shared is unseeded, so every Update produces a new value and renders are not
             // repeatable.
-            float rnd1 = Random.Shared.NextSingle();
-            // Blends Maximum and Minimum by rnd1. For example, rnd1 0.25 with Minimum 2 and
+            float weight = Random.Shared.NextSingle();
+            // Blends Maximum and Minimum by weight. For example, weight 0.25 with Minimum 2 and
             // Maximum 6 gives 0.25*6 + 0.75*2 = 3. The result lies between the two even if Minimum
             // exceeds Maximum.
-            Value = (rnd1 * Maximum) + ((1 - rnd1) * Minimum);
+            Value = (weight * Maximum) + ((1 - weight) * Minimum);
         }
 
         public float Value
